@@ -1,0 +1,38 @@
+#region USING
+using Rentenor.MasterLogs;
+using System;
+using SIMPLE_API;
+using SIMPLE_API.AutoGeneradorDTE.Barras;
+using SIMPLE_API.AutoGeneradorDTE.Formulario;
+using SIMPLE_API.AutoGeneradorDTE.Traductor;
+using Stimulsoft.Base.Json.Linq;
+using System.Windows.Controls;
+using PribeVo.Configuraciones;
+using PribeVo.Utiles;
+#endregion
+namespace PribeVo.RCOF
+{
+	/// <summary>
+	/// Holds one stored report as raw bytes, with its date, send sequence and file name, ready to
+	/// be resent.
+	/// </summary>
+	public class EnviadorRCOF_Datos
+	{
+		/// <summary>
+		/// The raw bytes are later decoded as ISO-8859-1 before parsing.
+		/// </summary>
+		public byte[] rcof { get; internal set; }
+		public DateTime FechaContable { get; internal set; }
+		public int SecuenciaEnvio { get; internal set; }
+		public string NombreArchivo { get; internal set; }
+
+		public EnviadorRCOF_Datos(byte[] rcof, DateTime fechaContable, int SecuenciaEnvio, string NombreArchivo)
+		{
+			this.rcof = rcof;
+			FechaContable = fechaContable;
+			this.SecuenciaEnvio = SecuenciaEnvio;
+			this.NombreArchivo = NombreArchivo;
+		}
+		
+	}
+}
