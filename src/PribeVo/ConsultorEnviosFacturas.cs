@@ -1,4 +1,4 @@
-using ChileSystems.DTE.WS.EstadoEnvio.EnumEstadoEnvio;
+using static ChileSystems.DTE.WS.EstadoEnvio.EnumEstadoEnvio;
 using SIMPLE_API.CertificadoX509;
 using System;
 using System.Collections.Generic;

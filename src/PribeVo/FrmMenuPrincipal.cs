@@ -7,14 +7,10 @@ using System.IO;
 using Microsoft.Win32;
 using Rentenor.Util;
 using Rentenor.MasterLogs;
-using SIMPLE_API.Mailier;
 using SIMPLE_API.CertificadoX509;
-using SIMPLE_API.Models;
-using SIMPLE_API.Exceptions;
 using PribeVo.Configuraciones;
-using PribeVo.GeneradorAcuseComercial;
-using PribeVo.CaratulasAutomaticas;
 using PribeVo.Ayudantes;
+using PribeVo.RCOF;
 
 namespace PribeVo
 {
@@ -221,6 +217,13 @@ namespace PribeVo
 
                     ConsultorEstadoAcuse consultorAcuse = new ConsultorEstadoAcuse(empresa.Rut, empresa.DV);
                     await consultorAcuse.Actualizar();
+                    await new ConsultorEnviosFacturas(empresa.Rut).Actualizar();
+                    await new ReenvioBoletas(empresa.Rut).Actualizar();
+                    await new GeneradorRCOF(empresa.Rut).Actualizar();
+                    await new EnviadorRCOF(empresa.Rut).Actualizar();
+                    await new ConsEstadoRCOF(empresa.Rut).Actualizar();
+                    await new MailCli(empresa.Rut).Actualizar();
+                    await new MailCom(empresa.Rut).Actualizar();
 
                     if (detener) { break; }
                 }

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using SIMPLE_API.AutoGeneradorDTE;
 using SIMPLE_API.CertificadoX509;
-using SIMPLE_API.Compresores;
-using SIMPLE_API.Paquete;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -125,7 +123,7 @@ namespace PribeVo
                         Destinatario = m.RutDvDest,
                         MailDest = m.MailDestList,
                         Asunto = "Envio de documento electrónico",
-                        Html = MailCliTemplate.ObtenerHTML(m.Tipo_sii, m.Numdoc, m.NombRemi, m.NombDest, m.codigo),
+                        Html = MailComTemplate.ObtenerHTML(m.Tipo_sii, m.Numdoc, m.NombRemi, m.NombDest, m.codigo),
                         Adjunto = new System.Collections.Generic.List<string>() { m.UriPaquete.LocalPath }
                     };
 

@@ -1,7 +1,6 @@
 using ChileSystems.DTE.Engine.Documento;
 using ChileSystems.DTE.Engine.XML;
 using Stimulsoft.Report;
-using Stimulsoft.Report.Export;
 using System;
 using System.Collections.Generic;
 using System.Data;

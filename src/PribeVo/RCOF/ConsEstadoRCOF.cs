@@ -2,7 +2,6 @@
 using Rentenor.MasterLogs;
 using ChileSystems.DTE.WS.EstadoEnvio;
 using SIMPLE_API;
-using Stimulsoft.Base.Dashboards;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
@@ -13,9 +12,6 @@ using PribeVo.Configuraciones;
 using System.Data;
 using Rentenor.Util;
 using SIMPLE_API.CertificadoX509;
-using SIMPLE_API.ConsultasDTE.EMAIL;
-using PribeVo.Utiles;
-using System.Windows.Media.Animation;
 #endregion
 
 namespace PribeVo.RCOF

@@ -2,7 +2,6 @@
 using Rentenor.MasterLogs;
 using ChileSystems.DTE.WS.EnvioDTE;
 using SIMPLE_API;
-using Stimulsoft.Base.Dashboards;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
@@ -15,10 +14,6 @@ using System.Data;
 using Rentenor.Util;
 using System.Xml.Linq;
 using SIMPLE_API.CertificadoX509;
-using SIMPLE_API.ConsultasDTE.EMAIL;
-using PribeVo.Utiles;
-using ChileSystems.DTE.WS.EnumEnvioDTE;
-using SIMPLE_API.AutoGeneradorDTE.Imagen;
 #endregion
 
 namespace PribeVo.RCOF

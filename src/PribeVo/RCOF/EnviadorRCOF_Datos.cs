@@ -2,13 +2,7 @@
 using Rentenor.MasterLogs;
 using System;
 using SIMPLE_API;
-using SIMPLE_API.AutoGeneradorDTE.Barras;
-using SIMPLE_API.AutoGeneradorDTE.Formulario;
-using SIMPLE_API.AutoGeneradorDTE.Traductor;
-using Stimulsoft.Base.Json.Linq;
-using System.Windows.Controls;
 using PribeVo.Configuraciones;
-using PribeVo.Utiles;
 #endregion
 namespace PribeVo.RCOF
 {

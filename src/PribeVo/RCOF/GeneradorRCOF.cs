@@ -1,7 +1,5 @@
-using ChileSystems.DTE.Engine.CAF;
 using ChileSystems.DTE.Engine.Documento;
 using ChileSystems.DTE.Engine.Enum;
-using ChileSystems.DTE.Engine.Exceptions;
 using ChileSystems.DTE.Engine.RCOF;
 using ChileSystems.DTE.Engine.XML;
 using SIMPLE_API;
@@ -19,7 +17,6 @@ using Rentenor.MasterLogs;
 using Rentenor.Util;
 using System.Data.SqlClient;
 using PribeVo.Configuraciones;
-using _Referencias;
 
 namespace PribeVo.RCOF
 {
