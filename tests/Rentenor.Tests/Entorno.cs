@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Rentenor.Tests
 {
-    internal static class Entorno
+    internal static partial class Entorno
     {
         internal static readonly string Datos = Environment.GetEnvironmentVariable("RENTENOR_DATOS") ?? Path.GetTempPath();
         internal static readonly string Certificado = Path.Combine(Datos, "certificado.pfx");
