@@ -94,15 +94,14 @@ namespace Rentenor.Util
         }
 
         /// <summary>
-        /// Returns true when valor contains any item as a substring, not when an item equals valor;
-        /// an empty item always matches.
+        /// Returns true when valor equals one of the items.
         /// </summary>
         internal static bool Existe(string[] array, string valor)
         {
             bool bEncontrado = false;
             foreach (string item in array)
             {
-                if (valor.Contains(item)) bEncontrado = true;
+                if (valor == item) bEncontrado = true;
             }
             return bEncontrado;
         }
