@@ -36,7 +36,7 @@ namespace PribeVo
             await Task.Run(() =>
             {
                 // Only the types the SII's claims registry covers: facturas 33, 34 and 43.
-                string sql = "SELECT TOP(20) tipo_sii, numdoc FROM xmlventas_" + rut + " WHERE estado_sii IN (3,4) AND estado_acuse IS NULL AND tipo_sii IN (33,34,43)";
+                string sql = "SELECT tipo_sii, numdoc FROM xmlventas_" + rut + " WHERE estado_sii IN (3,4) AND estado_acuse IS NULL AND tipo_sii IN (33,34,43)";
                 MasterLog.Agregar("Acuse: Consultando acuse de recibo de la empresa " + rut + ".", false);
                 DataTable tabla = Conexion.ObtenerDatos(sql, Conf.Datos.CnxVentas, out string error);
                 foreach (DataRow fila in tabla.Rows)
