@@ -19,6 +19,20 @@ namespace Rentenor.Tests
         static void Bandera(int instancia, int valor) => Entorno.Sql("UPDATE rentenorStatus SET ConsultasGeneralesDetener = @p1, consultasGeneralesFecha = NULL WHERE instancia = @p0", instancia, valor);
 
         [Fact]
+        public void ConLaConfiguracionSinValidarIniciarPreguntaYNoArrancaSiSeRehusa()
+        {
+            var ventana = Entorno.AbrirVentana();
+            try
+            {
+                var boton = Entorno.Control<Button>(ventana, "btnPrinIniciar");
+                var mostrados = Entorno.Contestar(() => Entorno.Invocar(ventana, "btnPrinIniciar_Click", boton, EventArgs.Empty), DialogResult.No);
+                Assert.Equal(new[] { "Hubieron problemas para validar datos configuracion. Desea continuar?" }, mostrados);
+                Assert.Equal("Iniciar", boton.Text);
+            }
+            finally { Entorno.Cerrar(ventana); }
+        }
+
+        [Fact]
         public void IniciarRecorreLasEmpresasEsperaYRepiteHastaDetenerEntreEmpresas()
         {
             var ventana = Entorno.AbrirVentana();

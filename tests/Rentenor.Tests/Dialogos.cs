@@ -11,7 +11,8 @@ namespace Rentenor.Tests
     {
         /// <summary>
         /// Runs accion while a WinForms timer (it ticks inside every modal loop on this thread) answers each
-        /// modal dialog that opens: a MessageBox is recorded and closed with OK; any other dialog takes the next
+        /// modal dialog that opens: a MessageBox is recorded and closed with OK (or with the next reply when it is a
+        /// DialogResult); any other dialog takes the next
         /// reply: a string is typed into its TextBox and accepted, null cancels, an Action&lt;Form&gt; does its own
         /// steps. A dialog with no reply left is cancelled and recorded as "(sin respuesta) title". Returns the
         /// texts recorded, in order; every reply must have been used.
@@ -48,7 +49,7 @@ namespace Rentenor.Tests
             if (texto != null)
             {
                 mensajes.Add((string)texto.GetValue(dialogo));
-                dialogo.DialogResult = DialogResult.OK;
+                dialogo.DialogResult = pendientes.Count > 0 && pendientes.Peek() is DialogResult ? (DialogResult)pendientes.Dequeue() : DialogResult.OK;
                 return;
             }
             if (pendientes.Count == 0) mensajes.Add("(sin respuesta) " + dialogo.Text);
