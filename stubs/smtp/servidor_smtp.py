@@ -33,7 +33,7 @@ def main():
 
     def autenticar(server, session, envelope, mecanismo, datos):
         ok = isinstance(datos, LoginPassword) and datos.login.decode() == a.usuario and datos.password.decode() == a.clave
-        return AuthResult(success=ok)
+        return AuthResult(success=ok, handled=False)  # not handled: aiosmtpd answers a refusal with 535
 
     controlador = Controller(Guardar(a.carpeta), hostname="127.0.0.1", port=a.port, authenticator=autenticar,
                              auth_require_tls=False, auth_required=True)

@@ -1,4 +1,5 @@
-// Job 1 (start), through the main window as the program opens it.
+// Jobs 1 (start) and 4 (instance selector), through the main window as the program opens it.
+using System.Diagnostics;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,6 +20,25 @@ namespace Rentenor.Tests
                 Assert.Contains("Tiempo entre ciclos validado correctamente.", log);
                 Assert.Equal(0, PribeVo.Configuraciones.Conf.instancia);
                 Assert.Equal("NombInst", Entorno.Control<DataGridView>(ventana, "dgvConfParam")[0, 0].Value);
+            }
+            finally { Entorno.Cerrar(ventana); }
+        }
+
+        [Fact]
+        public void UnaClaveDeCorreoErroneaSeRegistraEnSegundosAlElegirLaInstancia()
+        {
+            Entorno.Configurar(7);
+            PribeVo.Configuraciones.Conf.Datos.ClaveMail = "clave-erronea";
+            PribeVo.Configuraciones.Conf.Guardar();
+            var ventana = Entorno.AbrirVentana();
+            try
+            {
+                var lineas = Entorno.Escuchar();
+                var reloj = Stopwatch.StartNew();
+                Entorno.Control<ComboBox>(ventana, "cmbConfInstancias").SelectedIndex = 7;
+                Assert.InRange(reloj.ElapsedMilliseconds, 0, 10000);
+                Assert.Contains(lineas, l => l.Contains("Error de validación de cuenta de correo."));
+                Assert.Contains(lineas, l => l.Contains("Tiempo entre ciclos validado correctamente."));
             }
             finally { Entorno.Cerrar(ventana); }
         }
