@@ -1,4 +1,4 @@
-// This project's stand-in for the SII's web services: a small HTTP server on 127.0.0.1 serving the "SII wire protocol" of the shared spec, answering from what it was sent.
+// This project's stand-in for the SII's web services: a small HTTP server on 127.0.0.1 that answers the program's SII calls from what it was sent.
 using System;
 using System.Collections.Generic;
 using System.Formats.Asn1;
@@ -23,7 +23,7 @@ static class Program
     const string DsNs = "http://www.w3.org/2000/09/xmldsig#";
 
     class Upload { public long TrackId; public string RutCompany, Estado, Glosa; public List<Count> Counts = new List<Count>(); }
-    class Count { public string Tipo; public int Informados, Aceptados, Rechazados; }
+    class Count { public string Tipo; public int Informados, Aceptados, Rechazados, Reparos; }
     class Evento { public string Cod, Rut, Dv, Fecha; }
     record Reply(int Code, string Type, byte[] Body, string Note);
 
@@ -199,22 +199,28 @@ static class Program
                        : root.LocalName == "ConsumoFolios" ? "DocumentoConsumoFolios" : null;
         var set = setName == null ? null : Child(root, setName);
         var caratula = set == null ? null : Child(set, "Caratula");
-        var dtes = set == null ? new List<XmlElement>() : set.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "DTE").ToList();
+        var dtes = set == null ? new List<XmlElement>() : set.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "DTE" || e.LocalName == "Resumen").ToList();
         if (caratula == null || (setName == "SetDTE" && dtes.Count == 0)) return up;
         string id = set.GetAttribute("ID");
         if (id == "" || !Verify(doc, root, "#" + id).Ok) { (up.Estado, up.Glosa) = ("RFR", "Rechazado por Error en Firma"); return up; }
         if (RutFull(Child(caratula, "RutEmisor")?.InnerText) != RutFull(rutCompany + "-" + dvCompany))
         { (up.Estado, up.Glosa) = ("RCT", "Rechazado por Error en Caratula"); return up; }
+        // Each document (a report's Resumen by type) is rejected when its MntTotal is negative, and accepted with
+        // repairs when its VAT (IVA, a Resumen's MntIva) differs from MntNeto at TasaIVA (19 when absent), rounded.
         foreach (var dte in dtes)
         {
-            string tipo = Num(Desc(dte, "TipoDTE")), folio = Num(Desc(dte, "Folio")), rut = RutNum(Desc(dte, "RUTEmisor"));
-            bool rechazado = decimal.TryParse(Desc(dte, "MntTotal"), NumberStyles.Any, CultureInfo.InvariantCulture, out var total) && total < 0;
+            bool esDte = dte.LocalName == "DTE";
+            string tipo = Num(Desc(dte, esDte ? "TipoDTE" : "TipoDocumento")), folio = Num(Desc(dte, "Folio")), rut = RutNum(Desc(dte, "RUTEmisor"));
+            bool rechazado = Monto(dte, "MntTotal") < 0;
+            bool reparo = Monto(dte, "MntNeto") is decimal neto && Monto(dte, esDte ? "IVA" : "MntIva") is decimal iva
+                          && iva != Math.Round(neto * (Monto(dte, "TasaIVA") ?? 19) / 100, MidpointRounding.AwayFromZero);
             var c = up.Counts.FirstOrDefault(x => x.Tipo == tipo);
             if (c == null) up.Counts.Add(c = new Count { Tipo = tipo });
             c.Informados++;
             if (rechazado) { c.Rechazados++; continue; }
             c.Aceptados++;
-            Recibidos.TryAdd(rut + "|" + tipo + "|" + folio, now); // first reception wins
+            if (reparo) c.Reparos++;
+            if (esDte) Recibidos.TryAdd(rut + "|" + tipo + "|" + folio, now); // first reception wins
         }
         (up.Estado, up.Glosa) = ("EPR", "Envio Procesado");
         return up;
@@ -237,7 +243,7 @@ static class Program
         else
         {
             (estado, glosa) = (up.Estado, up.Glosa);
-            body = string.Concat(up.Counts.Select(c => $"<TIPO_DOCTO>{c.Tipo}</TIPO_DOCTO><INFORMADOS>{c.Informados}</INFORMADOS><ACEPTADOS>{c.Aceptados}</ACEPTADOS><RECHAZADOS>{c.Rechazados}</RECHAZADOS><REPAROS>0</REPAROS>"));
+            body = string.Concat(up.Counts.Select(c => $"<TIPO_DOCTO>{c.Tipo}</TIPO_DOCTO><INFORMADOS>{c.Informados}</INFORMADOS><ACEPTADOS>{c.Aceptados}</ACEPTADOS><RECHAZADOS>{c.Rechazados}</RECHAZADOS><REPAROS>{c.Reparos}</REPAROS>"));
             if (body != "") body = "<SII:RESP_BODY>" + body + "</SII:RESP_BODY>";
         }
         hdr += $"<ESTADO>{estado}</ESTADO><GLOSA>{Esc(glosa)}</GLOSA><NUM_ATENCION>{++Atenciones} ( {DateTime.Now:yyyy/MM/dd HH:mm:ss})</NUM_ATENCION>";
@@ -346,6 +352,8 @@ static class Program
     static XmlElement Child(XmlElement e, string name) => e?.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == name);
     static string Desc(XmlElement e, string name) => e?.SelectSingleNode($".//*[local-name()='{name}']")?.InnerText.Trim();
     static string Esc(string s) => SecurityElement.Escape(s ?? "");
+    static decimal? Monto(XmlElement e, string name) =>
+        decimal.TryParse(Desc(e, name), NumberStyles.Any, CultureInfo.InvariantCulture, out var m) ? m : null;
     static string Num(string s) => (s ?? "").Trim().TrimStart('0');
     static string RutFull(string s) => (s ?? "").Replace(".", "").Trim().TrimStart('0').ToUpperInvariant();
     static string RutNum(string s) => RutFull(s).Split('-')[0];

@@ -83,7 +83,7 @@ namespace Rentenor.Tests
         }
 
         [Fact]
-        public async Task LosRechazosCierranElRcofYLoPendienteSigueEnDos()
+        public async Task LosRechazosYReparosCierranElRcofYLoPendienteSigueEnDos()
         {
             Entorno.Configurar(8, Uno);
             Entorno.Vaciar("10000001");
@@ -91,11 +91,13 @@ namespace Rentenor.Tests
             rcof.DocumentoConsumoFolios.Id = "RCOF_PRUEBA";
             rcof.DocumentoConsumoFolios.Caratula.RutEmisor = "10000001-9";
             rcof.DocumentoConsumoFolios.Caratula.SecEnvio = "1";
+            rcof.DocumentoConsumoFolios.Resumen.Add(new Resumen { TipoDocumento = ChileSystems.DTE.Engine.Enum.TipoDTE.DTEType._61, MntNeto = 100, MntIva = 20, TasaIVA = 19, MntTotal = 120 });
             byte[] firmado = rcof.Firmar(Conf.Datos.X509.Certificado, "", "");
             Enviado(1, Entorno.Subir(Entorno.Cambiar(firmado, "<SecEnvio>1<", "<SecEnvio>2<"), Uno));   // RFR
             Enviado(2, Entorno.Subir(Entorno.Latin1.GetBytes("<Otro/>"), Uno));                         // RSC
             Enviado(3, Entorno.Subir(firmado, Entorno.Empresa("10000002", "7")));                       // -3: another company's upload
             Enviado(4, 1);                                                                               // -11: unknown track id
+            Enviado(5, Entorno.Subir(firmado, Uno));                                                     // REPAROS: MntIva is not 19% of MntNeto
 
             await new ConsEstadoRCOF("10000001").Actualizar();
 
@@ -103,6 +105,7 @@ namespace Rentenor.Tests
             Assert.Equal(new object[] { 5, "Rechazado por Error en Schema | " }, Estado(2));
             Assert.Equal(new object[] { 5, "Error: RUT de la empresa no autorizado para este TrackId | " }, Estado(3));
             Assert.Equal(new object[] { 2, "Error: TrackId no existe | " }, Estado(4));
+            Assert.Equal(new object[] { 4, "Envio Procesado | RCOF aceptado con reparos." }, Estado(5));
         }
 
         static void Enviado(int dia, long trackid) =>

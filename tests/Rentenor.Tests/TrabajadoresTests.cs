@@ -47,6 +47,8 @@ namespace Rentenor.Tests
             Pendiente(33, 203, dte => Entorno.Subir(Entorno.Sobre(Dos, dte), Uno));
             // -11: a track id the SII does not know keeps the document pending.
             Pendiente(33, 204, dte => 1);
+            // REPAROS: the VAT is not 19% of MntNeto.
+            Pendiente(33, 206, dte => Entorno.Subir(Entorno.Sobre(Uno, Entorno.Cambiar(dte, "<IVA>190<", "<IVA>200<")), Uno));
             // Boletas are not asked for here, even with an accepted envelope.
             Pendiente(39, 205, dte => Entorno.Subir(Entorno.Sobre(Uno, dte), Uno));
 
@@ -56,6 +58,7 @@ namespace Rentenor.Tests
             Assert.Equal(new object[] { 5, "Rechazado por Error en Firma | " }, Estado(33, 202));
             Assert.Equal(new object[] { 5, "Rechazado por Error en Caratula | " }, Estado(33, 203));
             Assert.Equal(new object[] { 2, "Error: TrackId no existe | " }, Estado(33, 204));
+            Assert.Equal(new object[] { 4, "Envio Procesado | DTE aceptado con reparos." }, Estado(33, 206));
             Assert.Equal(new object[] { 2, DBNull.Value }, Estado(39, 205));
         }
 
