@@ -11,7 +11,14 @@ namespace Rentenor.Tests
         const string Acuse1 = "Acuse: Consultando acuse de recibo de la empresa 10000001.";
         const string Acuse2 = "Acuse: Consultando acuse de recibo de la empresa 10000002.";
         const string MailCom1 = "MailCom: Consultando DTE a enviar por correo desde la empresa 10000001.";
-        const string MailCom2 = "MailCom: Consultando DTE a enviar por correo desde la empresa 10000002.";
+        // The line that each of the per-company workers, and only it, logs when the cycle starts it.
+        static readonly string[] Trabajadores =
+        {
+            "Acuse: Consultando acuse de recibo de la empresa {0}.", "Cons: Consultando estado DTE de la empresa {0}.",
+            "ReenvioBoletas: Consultando boletas a reenviar de la empresa {0}.", "GeneradorRCOF: Consultando fecha contable a generar RCOF del {0}.",
+            "EnviadorRCOF: Consultando RCOF a enviar de la empresa {0}.", "ConsEstadoRCOF: Consultando estado RCOF de la empresa {0}.",
+            "MailCli: Consultando DTE a enviar por correo desde la empresa {0}.", "MailCom: Consultando DTE a enviar por correo desde la empresa {0}.",
+        };
         const string Espera = "Tiempo de espera para reiniciar el ciclo.";
 
         static object Bandera(int instancia, string columna) => Entorno.Sql("SELECT " + columna + " FROM rentenorStatus WHERE instancia = @p0", instancia);
@@ -39,7 +46,7 @@ namespace Rentenor.Tests
             try
             {
                 var lineas = Entorno.Escuchar();
-                Entorno.Configurar(4, Entorno.Empresa("10000001", "9"), Entorno.Empresa("10000002", "7"));
+                Entorno.Configurar(4, Entorno.Empresa("10000001", "9", "SI"), Entorno.Empresa("10000002", "7", "SI"));
                 Conf.Datos.TiemCicl = "1000";
                 Assert.True(Conf.Datos.Validar());
                 Entorno.Vaciar("10000001");
@@ -50,14 +57,15 @@ namespace Rentenor.Tests
 
                 Entorno.Pulsar(ventana, "btnPrinIniciar_Click", boton);
                 Assert.Equal("Detener", boton.Text);
-                // The first pass queries both companies, waits TiemCicl ms, and the second begins.
+                // The first pass runs every worker for both companies, waits TiemCicl ms, and the second begins.
                 Entorno.EsperarQue(() => Entorno.Veces(lineas, Espera) == 1);
+                foreach (string rut in new[] { "10000001", "10000002" })
+                    foreach (string linea in Trabajadores)
+                        Assert.True(Entorno.Veces(lineas, string.Format(linea, rut)) == 1, string.Format(linea, rut));
                 var espera = System.Diagnostics.Stopwatch.StartNew();
                 Entorno.EsperarQue(() => Entorno.Veces(lineas, Acuse1) == 2);
                 Assert.True(espera.ElapsedMilliseconds >= 950, espera.ElapsedMilliseconds + " ms");
                 Assert.Equal(1, Entorno.Veces(lineas, Acuse2));
-                Assert.Equal(1, Entorno.Veces(lineas, MailCom1));
-                Assert.Equal(1, Entorno.Veces(lineas, MailCom2));
                 Assert.Equal(1, Entorno.Veces(lineas, Espera));
                 Assert.InRange((DateTime)Bandera(4, "consultasGeneralesFecha"), antes, DateTime.Now);
 

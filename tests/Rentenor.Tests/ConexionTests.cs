@@ -1,4 +1,4 @@
-// SQL helpers (Rentenor.Util.Conexion, issue 3): value, table, update and parameterized calls on the SQL Server stand-in, and their error paths.
+// SQL helpers (Rentenor.Util.Conexion): value, table, update and parameterized calls on the SQL Server stand-in, and their error paths.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,4 @@
-// Jobs 2 to 8 and 10 (log pane, configuration tab, its wizards, Guardar, layout), through FrmMenuPrincipal as a user drives it.
+// Jobs 2 to 10 (log pane, configuration tab, its wizards, Guardar, help, layout), through FrmMenuPrincipal as a user drives it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -236,6 +236,23 @@ namespace Rentenor.Tests
                 Assert.Equal("700", Grilla(ventana, "dgvConfParam")[2, 17].Value);
                 Assert.Equal(new object[] { "10000002", "7", "EMPRESA DOS SPA", 80, new DateTime(2014, 8, 22).ToShortDateString(), "SI" },
                     Grilla(ventana, "dgvConfSusc").Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
+            }
+            finally { Entorno.Cerrar(ventana); }
+        }
+
+        [Fact]
+        public void AyudaMuestraSuTextoEIrAPrincipalVuelve()
+        {
+            var ventana = Entorno.AbrirVentana();
+            try
+            {
+                var pestanas = Entorno.Control<TabControl>(ventana, "tcPrincipal");
+                Assert.Empty(Entorno.Contestar(() => pestanas.SelectedTab = Entorno.Control<TabPage>(ventana, "tpConfiguraciones"), Clave));
+
+                string ayuda = Assert.Single(Entorno.Contestar(Entorno.Control<Button>(ventana, "btnConfAyuda").PerformClick));
+                Assert.Contains("- Para agregar suscriptores debe tener creada las tablas del suscriptor en sql server.", ayuda);
+                Entorno.Control<Button>(ventana, "btnConfSalir").PerformClick();
+                Assert.Equal("tpPrincipal", pestanas.SelectedTab.Name);
             }
             finally { Entorno.Cerrar(ventana); }
         }
