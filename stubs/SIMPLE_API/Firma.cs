@@ -15,9 +15,9 @@ namespace SIMPLE_API
 
         /// <summary>
         /// Signs the element whose ID is referenced by uri ("#ID"), or the whole document for "",
-        /// and appends the Signature to padre (the document element when null).
+        /// and appends the Signature to the document element.
         /// </summary>
-        public static void Firmar(XmlDocument doc, string uri, X509Certificate2 certificado, XmlElement padre = null)
+        public static void Firmar(XmlDocument doc, string uri, X509Certificate2 certificado)
         {
             if (certificado == null) throw new ArgumentNullException(nameof(certificado), "Sin certificado para firmar.");
             RSA clave = certificado.GetRSAPrivateKey() ?? throw new InvalidOperationException("El certificado no tiene clave privada.");
@@ -36,7 +36,7 @@ namespace SIMPLE_API
             firmado.KeyInfo = info;
 
             firmado.ComputeSignature();
-            (padre ?? doc.DocumentElement).AppendChild(doc.ImportNode(firmado.GetXml(), true));
+            doc.DocumentElement.AppendChild(doc.ImportNode(firmado.GetXml(), true));
         }
 
         /// <summary>The document as ISO-8859-1 bytes, with its declaration, written as it is.</summary>

@@ -3,7 +3,6 @@ using System;
 
 namespace SIMPLE_API.AutoGeneradorDTE
 {
-    [Serializable]
     public class Empresa
     {
         /// <summary>RUT without DV, e.g. "10000001".</summary>

@@ -70,15 +70,8 @@ namespace ChileSystems.DTE.Engine.Documento
         [XmlElement("RUTEmisor")]
         public string Rut { get; set; }
 
-        /// <summary>Facturas and notas write RznSoc, boletas RznSocEmisor; either one.</summary>
-        [XmlIgnore]
-        public string RazonSocial => RznSoc ?? RznSocEmisor;
-
         [XmlElement("RznSoc")]
-        public string RznSoc { get; set; }
-
-        [XmlElement("RznSocEmisor")]
-        public string RznSocEmisor { get; set; }
+        public string RazonSocial { get; set; }
     }
 
     [XmlType(Namespace = Sii.Ns)]
@@ -132,20 +125,8 @@ namespace ChileSystems.DTE.Engine.Documento
             {
                 switch ((TpoDocRef ?? "").Trim())
                 {
-                    case "30": return "Factura";
-                    case "33": return "FacturaElectronica";
-                    case "34": return "FacturaExentaElectronica";
-                    case "35": return "Boleta";
                     case "39": return "BoletaElectronica";
                     case "41": return "BoletaExentaElectronica";
-                    case "43": return "LiquidacionFacturaElectronica";
-                    case "46": return "FacturaCompraElectronica";
-                    case "52": return "GuiaDespachoElectronica";
-                    case "56": return "NotaDebitoElectronica";
-                    case "61": return "NotaCreditoElectronica";
-                    case "110": return "FacturaExportacionElectronica";
-                    case "111": return "NotaDebitoExportacionElectronica";
-                    case "112": return "NotaCreditoExportacionElectronica";
                     default: return (TpoDocRef ?? "").Trim();
                 }
             }
@@ -162,9 +143,6 @@ namespace ChileSystems.DTE.Engine.Documento
     [XmlType(Namespace = Sii.Ns)]
     public class DatosBasicos
     {
-        [XmlElement("RE")]
-        public string RutEmisor { get; set; }
-
         [XmlElement("TD")]
         public TipoDTE.DTEType TipoDTE { get; set; }
 

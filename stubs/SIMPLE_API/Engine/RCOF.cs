@@ -31,9 +31,6 @@ namespace ChileSystems.DTE.Engine.RCOF
         /// </summary>
         public byte[] Firmar(X509Certificate2 certificado, string rutaTemporal, string extra)
         {
-            if (string.IsNullOrEmpty(DocumentoConsumoFolios.Id))
-                DocumentoConsumoFolios.Id = "RCOF_" + DateTime.Now.ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
-
             var espacios = new XmlSerializerNamespaces();
             espacios.Add("", Sii.Ns);
             var doc = new XmlDocument { PreserveWhitespace = true };

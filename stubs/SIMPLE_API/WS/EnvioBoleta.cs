@@ -17,9 +17,9 @@ namespace SIMPLE_API.WS.EnvioBoleta
         {
             [StringValue("Envio requiere atencion")] RequiereAtención = 0,
             [StringValue("Envio recibido por el SII")] EnvioRecibido = 1,
-            [StringValue("Rechazado por formato: XML de datos mal formados")] RechazadoPorFormatoXmlDatosMalFormados = 2,
-            [StringValue("Rechazado por formato: requerimiento sin nodos de entrada")] RechazadoPorFormatoRequerimientoSinNodosDeEntrada = 3,
-            [StringValue("Rechazado por formato: error interno de aplicacion")] RechazadoPorFormatoErrorInternoDeAplicacion = 4,
+            RechazadoPorFormatoXmlDatosMalFormados = 2,
+            RechazadoPorFormatoRequerimientoSinNodosDeEntrada = 3,
+            RechazadoPorFormatoErrorInternoDeAplicacion = 4,
             [StringValue("Envio rechazado por error en esquema")] EnvioRechazadoPorErrorSchema = 5,
             [StringValue("Error en el archivo adjunto")] ErrorEnElArchivoAdjunto = 6,
             [StringValue("Envio rechazado")] EnvioRechazado = 7,

@@ -30,7 +30,7 @@ namespace ChileSystems.DTE.WS.EnvioDTE
             var resultado = new EnvioDTEResult();
             try
             {
-                string rutaToken = uriRaiz == null ? null : Path.Combine(uriRaiz.LocalPath, "tknFacturas.dat");
+                string rutaToken = Path.Combine(uriRaiz.LocalPath, "tknFacturas.dat");
                 byte[] archivo = Bytes(documento);
                 SiiHttp.PartirRut(x509.Rut_DV, out string rutEnvia, out string dvEnvia);
                 var campos = new Dictionary<string, string>

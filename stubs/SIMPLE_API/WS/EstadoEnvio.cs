@@ -1,5 +1,4 @@
 // Stand-in for ChileSystems.DTE.WS.EstadoEnvio, written for this project: an upload's status from the SII (QueryEstUp).
-using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using SIMPLE_API.WS;
@@ -37,23 +36,23 @@ namespace ChileSystems.DTE.WS.EstadoEnvio
             EnvioRechazadoCaratula = 10,
             [StringValue("Envio procesado (EPR)")] EstadoDTE_Sinerror = 11,
             EnvioProcesado = 11,
-            [StringValue("Archivo excede el tamano permitido")] ArchivoExcedeTamaño = 12,
-            [StringValue("DTE de prima rechazado")] DETdePrimaRechazado = 13,
-            [StringValue("DTEs en proceso")] DTEs_EnProceso = 14,
-            [StringValue("Error en clave SII")] ErrorClaveSII = 15,
-            [StringValue("Error en el servicio del SII")] ErrorEndpointSID = 16,
-            [StringValue("Error al mostrar el estado")] ErrorMostrarEstado = 17,
+            ArchivoExcedeTamaño = 12,
+            DETdePrimaRechazado = 13,
+            DTEs_EnProceso = 14,
+            ErrorClaveSII = 15,
+            ErrorEndpointSID = 16,
+            ErrorMostrarEstado = 17,
             [StringValue("Error en la consulta de estado: track id desconocido (-11)")] EstadoError = 18,
-            [StringValue("Error en el estado del envio")] EstadoEnvio_Error = 19,
-            [StringValue("Envio procesandose")] EstadoEnvio_Procesando = 20,
-            [StringValue("Envio recibido")] EstadoEnvio_Recibido = 21,
-            [StringValue("Esquema invalido")] EsquemaInválido = 22,
-            [StringValue("Nombre de esquema invalido")] NombreSchemaInválido = 23,
-            [StringValue("Numero de DTE invalido")] NumeroDTEInválido = 24,
-            [StringValue("Numero de DTEs diferentes")] NumeroDTEs_Diferentes = 25,
+            EstadoEnvio_Error = 19,
+            EstadoEnvio_Procesando = 20,
+            EstadoEnvio_Recibido = 21,
+            EsquemaInválido = 22,
+            NombreSchemaInválido = 23,
+            NumeroDTEInválido = 24,
+            NumeroDTEs_Diferentes = 25,
             [StringValue("Usuario no autorizado para consultar el envio (-3)")] ErrorUsuarioNoAutorizado = 26,
-            [StringValue("Envio recibido OK")] EnvioRecibidoOk = 27,
-            [StringValue("Envio rechazado")] EnvioRechazado = 28,
+            EnvioRecibidoOk = 27,
+            EnvioRechazado = 28,
         }
 
         public static string GetStringValue(this EstadoEnvio estado) => StringValueAttribute.De(estado);
