@@ -86,11 +86,7 @@ CREATE TABLE xmlventas_$(RUT) (
 -- Purchase documents received by the company.
 IF OBJECT_ID('xmlcompras_$(RUT)') IS NULL
 CREATE TABLE xmlcompras_$(RUT) (
-    tipo_sii int NOT NULL,
-    numdoc int NOT NULL,
-    rut_emisor varchar(12) NOT NULL,
-    dte_xml varbinary(max) NULL,
-    PRIMARY KEY (rut_emisor, tipo_sii, numdoc)
+    numdoc int NOT NULL
 );
 
 -- Daily folio-consumption reports (RCOF).

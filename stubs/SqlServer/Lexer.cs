@@ -4,7 +4,7 @@ using System.Text;
 
 namespace SqlServerStandIn;
 
-enum K { Ident, QIdent, Str, Num, Hex, Param, Op, Raw }
+enum K { Ident, QIdent, Str, Num, Param, Op, Raw }
 
 sealed class Tok
 {
@@ -22,7 +22,6 @@ sealed class Tok
         K.QIdent => Text.Contains(']') ? "\"" + Text.Replace("\"", "\"\"") + "\"" : "[" + Text + "]",
         K.Str => "'" + Text.Replace("'", "''") + "'",
         K.Num => Text.EndsWith('.') ? Text + "0" : Text,
-        K.Hex => "X'" + (Text.Length % 2 == 1 ? "0" : "") + Text + "'",
         _ => Text,
     };
 }
@@ -30,8 +29,7 @@ sealed class Tok
 sealed class SqlErr : Exception
 {
     public readonly int Number;
-    public readonly byte Class;
-    public SqlErr(int number, string message, byte cls = 16) : base(message) { Number = number; Class = cls; }
+    public SqlErr(int number, string message) : base(message) { Number = number; }
 }
 
 static class Lexer
@@ -46,26 +44,13 @@ static class Lexer
             char c = s[i];
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && At(i + 1) == '-') { while (i < n && s[i] != '\n') i++; continue; }
-            if (c == '/' && At(i + 1) == '*')
-            {
-                int depth = 0;
-                do
-                {
-                    if (s[i] == '/' && At(i + 1) == '*') { depth++; i += 2; }
-                    else if (s[i] == '*' && At(i + 1) == '/') { depth--; i += 2; }
-                    else i++;
-                } while (depth > 0 && i < n);
-                continue;
-            }
             int st = i;
-            if (c == '\'' || ((c == 'N' || c == 'n') && At(i + 1) == '\''))
+            if (c == '\'')
             {
-                if (c != '\'') i++;
                 var sb = new StringBuilder();
                 i++;
                 while (true)
                 {
-                    if (i >= n) throw new SqlErr(105, "Unclosed quotation mark after the character string '" + sb + "'.");
                     if (s[i] == '\'')
                     {
                         if (At(i + 1) == '\'') { sb.Append('\''); i += 2; continue; }
@@ -75,14 +60,13 @@ static class Lexer
                 }
                 l.Add(new Tok(K.Str, sb.ToString(), st));
             }
-            else if (c == '[' || c == '"')
+            else if (c == '[')
             {
-                char close = c == '[' ? ']' : '"';
+                char close = ']';
                 var sb = new StringBuilder();
                 i++;
                 while (true)
                 {
-                    if (i >= n) throw new SqlErr(105, "Unclosed quotation mark after the character string '" + sb + "'.");
                     if (s[i] == close)
                     {
                         if (At(i + 1) == close) { sb.Append(close); i += 2; continue; }
@@ -92,35 +76,19 @@ static class Lexer
                 }
                 l.Add(new Tok(K.QIdent, sb.ToString(), st));
             }
-            else if (c == '0' && (At(i + 1) == 'x' || At(i + 1) == 'X'))
-            {
-                i += 2;
-                while (i < n && Uri.IsHexDigit(s[i])) i++;
-                l.Add(new Tok(K.Hex, s.Substring(st + 2, i - st - 2), st));
-            }
-            else if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(i + 1))))
+            else if (char.IsDigit(c))
             {
                 while (i < n && char.IsDigit(s[i])) i++;
                 if (At(i) == '.') { i++; while (i < n && char.IsDigit(s[i])) i++; }
-                if ((At(i) == 'e' || At(i) == 'E') && (char.IsDigit(At(i + 1)) || ((At(i + 1) == '-' || At(i + 1) == '+') && char.IsDigit(At(i + 2)))))
-                {
-                    i += 2;
-                    while (i < n && char.IsDigit(s[i])) i++;
-                }
                 l.Add(new Tok(K.Num, s.Substring(st, i - st), st));
             }
-            else if (c == '@' || char.IsLetter(c) || c == '_' || c == '#')
+            else if (c == '@' || char.IsLetter(c) || c == '_')
             {
                 i++;
-                while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '@' || s[i] == '#' || s[i] == '$')) i++;
+                while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_')) i++;
                 l.Add(new Tok(c == '@' ? K.Param : K.Ident, s.Substring(st, i - st), st));
             }
-            else
-            {
-                string two = i + 1 < n ? s.Substring(i, 2) : "";
-                if (two is "<=" or ">=" or "<>" or "!=" or "!<" or "!>") { l.Add(new Tok(K.Op, two, st)); i += 2; }
-                else { l.Add(new Tok(K.Op, c.ToString(), st)); i++; }
-            }
+            else { l.Add(new Tok(K.Op, c.ToString(), st)); i++; }
         }
         return l;
     }
@@ -160,17 +128,14 @@ static class Fechas
 {
     static readonly string[] Formatos =
     {
-        "yyyy-M-d", "yyyy-M-d H:mm", "yyyy-M-d H:mm:ss", "yyyy-M-d H:mm:ss.FFFFFFF", "yyyy-M-d'T'H:mm:ss", "yyyy-M-d'T'H:mm:ss.FFFFFFF",
-        "yyyyMMdd", "yyyyMMdd H:mm:ss", "yyyy/M/d", "yyyy/M/d H:mm:ss",
-        "d-M-yyyy", "d-M-yyyy H:mm", "d-M-yyyy H:mm:ss", "d-M-yyyy H:mm:ss.FFFFFFF", "d-M-yyyy h:mm:ss tt",
-        "M/d/yyyy", "M/d/yyyy H:mm", "M/d/yyyy H:mm:ss", "M/d/yyyy H:mm:ss.FFFFFFF", "M/d/yyyy h:mm tt", "M/d/yyyy h:mm:ss tt",
-        "d/M/yyyy", "d/M/yyyy H:mm:ss", "d.M.yyyy", "d.M.yyyy H:mm:ss",
+        "yyyy-M-d", "yyyy-M-d H:mm:ss.FFFFFFF",
+        "d-M-yyyy", "d-M-yyyy H:mm:ss",
+        "M/d/yyyy", "M/d/yyyy H:mm:ss", "M/d/yyyy h:mm:ss tt",
     };
 
     public static bool TryParse(object v, out DateTime d)
     {
         d = default;
-        if (v is DateTime dt) { d = dt; return true; }
         return v is string s && DateTime.TryParseExact(s.Trim(), Formatos, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out d);
     }
 
@@ -189,6 +154,6 @@ static class Fechas
     public static string Clase(string declarado)
     {
         string b = Db.Base(declarado);
-        return b == "date" ? "date" : b is "datetime" or "datetime2" or "smalldatetime" ? "datetime" : null;
+        return b == "date" ? "date" : b is "datetime" ? "datetime" : null;
     }
 }

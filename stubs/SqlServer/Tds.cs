@@ -84,8 +84,6 @@ sealed class Tokens : ISink
         DoneTok(0xFE, 0x01, 0xE0, 0);
     }
 
-    public void Catalog(string old, string now) => EnvChange(1, now, old);
-
     public void Rows(List<Col> cols, List<object[]> rows)
     {
         w.Write((byte)0x81);
@@ -97,9 +95,6 @@ sealed class Tokens : ISink
             switch (c.Type)
             {
                 case T.Int: w.Write((byte)0x26); w.Write((byte)4); break;
-                case T.BigInt: w.Write((byte)0x26); w.Write((byte)8); break;
-                case T.Bit: w.Write((byte)0x68); w.Write((byte)1); break;
-                case T.Float: w.Write((byte)0x6D); w.Write((byte)8); break;
                 case T.Decimal: w.Write((byte)0x6A); w.Write((byte)17); w.Write(c.Prec); w.Write(c.Scale); break;
                 case T.DateTime: w.Write((byte)0x6F); w.Write((byte)8); break;
                 case T.NVarChar: w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Collation); break;
@@ -125,9 +120,6 @@ sealed class Tokens : ISink
         switch (c.Type)
         {
             case T.Int: w.Write((byte)4); w.Write((int)v); break;
-            case T.BigInt: w.Write((byte)8); w.Write((long)v); break;
-            case T.Bit: w.Write((byte)1); w.Write((byte)((bool)v ? 1 : 0)); break;
-            case T.Float: w.Write((byte)8); w.Write((double)v); break;
             case T.Decimal:
                 {
                     var d = (decimal)v;
@@ -164,7 +156,6 @@ sealed class Sesion
     readonly NetworkStream red;
     readonly string datos, clave;
     Db db;
-    string catalogoLogin;
     int tamPaquete = 4096;
 
     public Sesion(TcpClient cliente, string datos, string clave)
@@ -181,7 +172,7 @@ sealed class Sesion
         {
             while (true)
             {
-                var (tipo, estado, p) = Leer();
+                var (tipo, p) = Leer();
                 if (p == null) break;
                 switch (tipo)
                 {
@@ -189,24 +180,8 @@ sealed class Sesion
                     case 0x10: if (!Login(p)) return; break;
                     case 0x01:
                     case 0x03:
-                        if (db != null && (estado & 0x18) != 0) db.Usar(catalogoLogin, new NoSink()); // pooled connection reset
                         Enviar(Pedido(tipo, p));
                         break;
-                    case 0x06:
-                        {
-                            var t = new Tokens();
-                            t.DoneTok(0xFD, 0x20, 0, 0);
-                            Enviar(t.Bytes);
-                            break;
-                        }
-                    default:
-                        {
-                            var t = new Tokens();
-                            t.Error(40000, 16, $"TDS message type {tipo} is not supported by the stand-in.");
-                            t.DoneTok(0xFD, 0x02, 0, 0);
-                            Enviar(t.Bytes);
-                            break;
-                        }
                 }
             }
         }
@@ -220,21 +195,21 @@ sealed class Sesion
         }
     }
 
-    (byte, byte, byte[]) Leer()
+    (byte, byte[]) Leer()
     {
         var todo = new MemoryStream();
-        byte tipo = 0, estado = 0;
+        byte tipo = 0;
         bool primero = true;
         var h = new byte[8];
         while (true)
         {
-            if (!Exacto(h, 8)) return (0, 0, null);
-            if (primero) { tipo = h[0]; estado = h[1]; primero = false; }
+            if (!Exacto(h, 8)) return (0, null);
+            if (primero) { tipo = h[0]; primero = false; }
             int largo = (h[2] << 8) | h[3];
             var cuerpo = new byte[largo - 8];
-            if (!Exacto(cuerpo, cuerpo.Length)) return (0, 0, null);
+            if (!Exacto(cuerpo, cuerpo.Length)) return (0, null);
             todo.Write(cuerpo);
-            if ((h[1] & 1) != 0) return (tipo, estado, todo.ToArray());
+            if ((h[1] & 1) != 0) return (tipo, todo.ToArray());
         }
     }
 
@@ -291,7 +266,6 @@ sealed class Sesion
         for (int i = 0; i < cp.Length; i++) { int x = cp[i] ^ 0xA5; cp[i] = (byte)(((x << 4) & 0xF0) | (x >> 4)); }
         string pass = Encoding.Unicode.GetString(cp);
         string catalogo = Cadena(68);
-        if (catalogo == "") catalogo = "master";
 
         var t = new Tokens();
         if (pass != clave)
@@ -301,7 +275,7 @@ sealed class Sesion
             Enviar(t.Bytes);
             return false;
         }
-        try { db = new Db(datos, catalogo, catalogo.Equals("master", StringComparison.OrdinalIgnoreCase)); }
+        try { db = new Db(datos, catalogo, false); }
         catch (SqlErr)
         {
             t.Error(4060, 11, $"Cannot open database \"{catalogo}\" requested by the login. The login failed.");
@@ -309,7 +283,6 @@ sealed class Sesion
             Enviar(t.Bytes);
             return false;
         }
-        catalogoLogin = db.Catalog;
         if (pedido >= 512 && pedido <= 32767) tamPaquete = pedido;
         t.EnvChange(1, db.Catalog, "master");
         t.EnvCollation();
@@ -333,7 +306,7 @@ sealed class Sesion
         catch (Exception e)
         {
             var err = e as SqlErr ?? (e is Microsoft.Data.Sqlite.SqliteException se ? Db.Traducir(se) : new SqlErr(50000, e.Message));
-            t.Error(err.Number, err.Class, err.Message);
+            t.Error(err.Number, 16, err.Message);
             t.DoneTok(rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0, 0);
         }
         t.Fin();
@@ -343,8 +316,7 @@ sealed class Sesion
     void Rpc(byte[] p, int pos, Tokens t)
     {
         var r = new Lector(p, pos);
-        int largo = r.U16();
-        string nombre = largo == 0xFFFF ? (r.U16() == 10 ? "sp_executesql" : "?") : r.Texto(largo);
+        r.U16(); r.U16(); // 0xFFFF and procedure id 10: sp_executesql
         r.U16(); // option flags
         var args = new List<(string Name, object Value)>();
         while (!r.Fin && p[r.Pos] != 0x80 && p[r.Pos] != 0xFF)
@@ -352,16 +324,12 @@ sealed class Sesion
             string n = r.Texto(r.U8());
             r.U8(); // status flags
             var ti = r.TipoInfo();
-            args.Add((n == "" ? null : n, r.Valor(ti)));
+            args.Add((n, r.Valor(ti)));
         }
-        if (nombre.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-        {
-            var prms = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 2; i < args.Count; i++) prms[args[i].Name ?? ""] = args[i].Value;
-            db.Batch((string)args[0].Value, prms, t, true);
-            t.ProcEnd();
-        }
-        else db.Llamar(nombre, args, t);
+        var prms = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 2; i < args.Count; i++) prms[args[i].Name] = args[i].Value;
+        db.Batch((string)args[0].Value, prms, t, true);
+        t.ProcEnd();
     }
 }
 
@@ -374,31 +342,19 @@ sealed class Lector
     public bool Fin => Pos >= p.Length;
     public byte U8() => p[Pos++];
     public int U16() { int v = BitConverter.ToUInt16(p, Pos); Pos += 2; return v; }
-    public int I32() { int v = BitConverter.ToInt32(p, Pos); Pos += 4; return v; }
     public string Texto(int chars) { var s = Encoding.Unicode.GetString(p, Pos, chars * 2); Pos += chars * 2; return s; }
     byte[] Bytes(int n) { var b = new byte[n]; Array.Copy(p, Pos, b, 0, n); Pos += n; return b; }
 
-    public sealed class TI { public byte Tipo; public int Largo; public byte Escala; public bool Plp; }
+    public sealed class TI { public byte Tipo; }
 
     public TI TipoInfo()
     {
         var ti = new TI { Tipo = U8() };
         switch (ti.Tipo)
         {
-            case 0x30: case 0x32: ti.Largo = 1; break;
-            case 0x34: ti.Largo = 2; break;
-            case 0x38: case 0x3B: case 0x3A: case 0x7A: ti.Largo = 4; break;
-            case 0x7F: case 0x3E: case 0x3D: case 0x3C: ti.Largo = 8; break;
-            case 0x1F: break;
-            case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24: ti.Largo = U8(); break;
-            case 0x6A: case 0x6C: ti.Largo = U8(); U8(); ti.Escala = U8(); break;
-            case 0x28: break;
-            case 0x29: case 0x2A: case 0x2B: ti.Escala = U8(); break;
-            case 0xA5: case 0xAD: ti.Largo = U16(); ti.Plp = ti.Largo == 0xFFFF; break;
-            case 0xA7: case 0xAF: case 0xE7: case 0xEF: ti.Largo = U16(); ti.Plp = ti.Largo == 0xFFFF; Pos += 5; break;
-            case 0x22: ti.Largo = I32(); break;
-            case 0x23: case 0x63: ti.Largo = I32(); Pos += 5; break;
-            default: throw new SqlErr(8016, $"The RPC parameter type 0x{ti.Tipo:X2} is not supported by the stand-in.");
+            case 0x26: case 0x6F: U8(); break;
+            case 0xA5: U16(); break;
+            case 0xE7: U16(); Pos += 5; break;
         }
         return ti;
     }
@@ -408,32 +364,13 @@ sealed class Lector
         byte[] b;
         switch (ti.Tipo)
         {
-            case 0x1F: return null;
-            case 0x30: case 0x32: case 0x34: case 0x38: case 0x3B: case 0x3A: case 0x7A: case 0x7F: case 0x3E: case 0x3D: case 0x3C:
-                b = Bytes(ti.Largo); break;
-            case 0xA5: case 0xAD: case 0xA7: case 0xAF: case 0xE7: case 0xEF:
-                if (ti.Plp)
-                {
-                    ulong total = BitConverter.ToUInt64(p, Pos); Pos += 8;
-                    if (total == ulong.MaxValue) return null;
-                    var m = new MemoryStream();
-                    for (int n; (n = I32()) != 0;) m.Write(Bytes(n));
-                    b = m.ToArray();
-                }
-                else
+            case 0xA5: case 0xE7:
                 {
                     int n = U16();
                     if (n == 0xFFFF) return null;
                     b = Bytes(n);
                 }
                 break;
-            case 0x22: case 0x23: case 0x63:
-                {
-                    int n = I32();
-                    if (n == -1) return null;
-                    b = Bytes(n);
-                    break;
-                }
             default:
                 {
                     int n = U8();
@@ -444,35 +381,10 @@ sealed class Lector
         }
         switch (ti.Tipo)
         {
-            case 0x30: return (long)b[0];
-            case 0x32: case 0x68: return b[0] != 0;
-            case 0x34: case 0x38: case 0x7F: case 0x26:
-                return b.Length switch { 1 => (long)b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) };
-            case 0x3B: case 0x3E: case 0x6D: return b.Length == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
-            case 0x3D: case 0x3A: case 0x6F:
-                return b.Length == 4
-                    ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                    : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
-            case 0x3C: case 0x7A: case 0x6E:
-                return b.Length == 4 ? BitConverter.ToInt32(b) / 10000m : (((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4)) / 10000m;
-            case 0x6A: case 0x6C:
-                {
-                    var n = new BigInteger(b.AsSpan(1), true, false);
-                    var d = (decimal)n / (decimal)Math.Pow(10, ti.Escala);
-                    return b[0] == 0 ? -d : d;
-                }
-            case 0x28: return new DateTime(1, 1, 1).AddDays(b[0] | (b[1] << 8) | (b[2] << 16));
-            case 0x2A:
-                {
-                    long t = 0;
-                    for (int i = b.Length - 4; i >= 0; i--) t = (t << 8) | b[i];
-                    int dias = b[^3] | (b[^2] << 8) | (b[^1] << 16);
-                    return new DateTime(1, 1, 1).AddDays(dias).AddTicks(t * (long)Math.Pow(10, 7 - ti.Escala));
-                }
-            case 0x24: return new Guid(b).ToString();
-            case 0xA7: case 0xAF: case 0x23: return Encoding.Latin1.GetString(b);
-            case 0xE7: case 0xEF: case 0x63: return Encoding.Unicode.GetString(b);
-            case 0xA5: case 0xAD: case 0x22: return b;
+            case 0x26: return BitConverter.ToInt32(b);
+            case 0x6F: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) / 0.3));
+            case 0xE7: return Encoding.Unicode.GetString(b);
+            case 0xA5: return b;
         }
         throw new SqlErr(8016, $"The RPC parameter type 0x{ti.Tipo:X2} is not supported by the stand-in.");
     }
