@@ -54,8 +54,8 @@ namespace Rentenor.Tests
 
                 Assert.False(Conexion.EjecutarQuery("UPDATE rentenorStatus SET ConsultasGeneralesDetener = 1", "...", out msj));
                 Assert.Equal("", msj);
-                Assert.Equal(false, Conexion.ObtenerValor("SELECT 1", "...", new List<SqlParameter>(), CommandType.Text, out msj));
-                Assert.Null(msj);
+                Assert.Null(Conexion.ObtenerValor("SELECT 1", "...", new List<SqlParameter>(), CommandType.Text, out msj));
+                Assert.NotEmpty(msj);
             }
             finally { Entorno.Silenciar(); }
         }

@@ -203,7 +203,7 @@ namespace Rentenor.Util
             msj = null;
             object valor = null;
             if (conexion == "" | conexion == "...")
-            { return false; }
+            { msj = "Cadena de conexión no valida"; return valor; }
             SqlConnection _connection = null;
             try
             {
@@ -229,7 +229,7 @@ namespace Rentenor.Util
             }
             finally
             {
-                _connection.Close();
+                _connection?.Close();
             }
             return valor;
         }

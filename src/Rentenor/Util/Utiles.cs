@@ -31,7 +31,7 @@ namespace Rentenor.Util
 
         internal string LeerIni(string Seccion, string Llave, string PorDefault = "")
         {
-            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder();
+            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder(255);
             // The 255 size caps the value read; longer entries come back truncated, and a missing
             // key yields PorDefault.
             GetPrivateProfileString(Seccion, Llave, PorDefault, miStringBuilder, 255, ruta);
@@ -49,7 +49,7 @@ namespace Rentenor.Util
         /// </summary>
         internal string LeerIniDec(string Seccion, string Llave, string PorDefault = "")
         {
-            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder();
+            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder(255);
             GetPrivateProfileString(Seccion, Llave, PorDefault, miStringBuilder, 255, ruta);
             // Stored ciphertext has '=' replaced by '|' when written, so the swap is undone here
             // before decrypting; the same key must be used as in GrabarIniEnc.
@@ -152,7 +152,7 @@ namespace Rentenor.Util
             // with no match it stays -1.
             foreach (DataGridViewRow item in dgv.Rows)
             {
-                if (item.Cells[columna].Value.ToString() == campo) // Coincidencia de celda con campo
+                if (item.Cells[columna].Value?.ToString() == campo) // Coincidencia de celda con campo
                 {
                     indice = item.Index; 
                     bExiste = true;
