@@ -180,16 +180,21 @@ namespace Rentenor.Tests
             try
             {
                 Entorno.Configurar(2);
-                Entorno.Sql("CREATE TABLE xmlventas_10000003 (numdoc int)");
+                Entorno.Sql("CREATE TABLE xmlVentas_10000003 (numdoc int)");   // the prefix as the LIKE finds it, capitalised
                 var vistos = new List<string>();
                 Assert.Equal(new[] { "La empresa no se encuentra en la lista de contribuyentes" },
                     Clic(ventana, "btnConfAgregarSuscriptor_Click", Elegir("10000003", vistos)));
 
-                Entorno.Sql("INSERT INTO contribuyentes2 ([RUT], [RAZON SOCIAL], [NUMERO RESOLUCION], [FECHA RESOLUCION]) VALUES ('10000003-5', 'EMPRESA TRES LTDA', 90, '2015-01-02')");
+                // Listed without its resolution: Agregar is refused as if nothing were chosen.
+                Entorno.Sql("INSERT INTO contribuyentes2 ([RUT], [RAZON SOCIAL]) VALUES ('10000003-5', 'EMPRESA TRES LTDA')");
+                Action<Form> sinElegir = d => { Entorno.Control<Button>(d, "btnAceptar").PerformClick(); Entorno.Control<Button>(d, "btnCancelar").PerformClick(); };
+                Action<Form> sinResolucion = d => { Entorno.Control<ComboBox>(d, "cmbSuscriptores").SelectedItem = "10000003"; sinElegir(d); };
+                Assert.Equal(new[] { "Debe seleccionar una opción" }, Clic(ventana, "btnConfAgregarSuscriptor_Click", sinResolucion));
+
+                Entorno.Sql("UPDATE contribuyentes2 SET [NUMERO RESOLUCION] = 90, [FECHA RESOLUCION] = '2015-01-02' WHERE [RUT] = '10000003-5'");
                 Assert.Empty(Clic(ventana, "btnConfAgregarSuscriptor_Click", Elegir("10000003", vistos)));
                 Assert.Equal("EMPRESA TRES LTDA", vistos.Last());
 
-                Action<Form> sinElegir = d => { Entorno.Control<Button>(d, "btnAceptar").PerformClick(); Entorno.Control<Button>(d, "btnCancelar").PerformClick(); };
                 Assert.Equal(new[] { "Debe seleccionar una opción" }, Clic(ventana, "btnConfAgregarSuscriptor_Click", sinElegir));
 
                 var grilla = Grilla(ventana, "dgvConfSusc");

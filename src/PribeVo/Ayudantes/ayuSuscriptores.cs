@@ -92,7 +92,7 @@ namespace PribeVo.Ayudantes
                 cmbSuscriptores.Items.Clear();
                 foreach(DataRow fila in dtResultado.Rows)
                 {
-                    string rut = fila[0].ToString().Replace("xmlventas_", "");
+                    string rut = System.Text.RegularExpressions.Regex.Replace(fila[0].ToString(), "^xmlventas_", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     cmbSuscriptores.Items.Add(rut);
                 }
                 // Selecting the placeholder fires SelectedIndexChanged, which clears the
@@ -145,21 +145,22 @@ WHERE [RUT] like '" + rutBuscado + "%'";
                 // Takes the one character after the last hyphen, e.g. "12345678-9" gives "9". With
                 // no hyphen, LastIndexOf returns -1, so the first character is taken.
                 this.dv = rut.Substring(rut.LastIndexOf("-") + 1,1);
-                // If parsing fails here, the catch only logs it, and dv, numres and fecres keep
-                // whatever they held before.
+                // If parsing fails here, the catch logs it and goes back to the placeholder, so
+                // Aceptar cannot return dv, numres and fecres from an earlier choice.
                 this.numres = int.Parse(dtResultado.Rows[0]["NUMERO RESOLUCION"].ToString());
                 this.fecres = DateTime.Parse(dtResultado.Rows[0]["FECHA RESOLUCION"].ToString());
             }
             catch (Exception ex)
             {
                 MasterLog.SoloNotificar("AyuSusc(34): " + ex.Message);
+                comboBox.SelectedIndex = 0;
             }
             #endregion
         }
 
         private void btnAceptar_Click(object sender, EventArgs e)
         {
-            if(cmbSuscriptores.SelectedIndex == 0)
+            if(cmbSuscriptores.SelectedIndex <= 0)
             {
                 MessageBox.Show("Debe seleccionar una opción");
             }
