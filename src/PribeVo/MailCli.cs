@@ -35,7 +35,7 @@ namespace PribeVo
             uriEsquema = Conf.Datos.UriEsquemas;
 
             uriMailRut = new Uri(Path.Combine(Conf.uriRaiz.LocalPath, @"CorreosCli", rut));
-            Directory.CreateDirectory(uriMailRut.AbsolutePath);
+            Directory.CreateDirectory(uriMailRut.LocalPath);
         }
         #endregion
 
@@ -44,8 +44,7 @@ namespace PribeVo
         {
             bool respuesta = false;
 
-            Consultar();
-            Empaquetar();
+            await Task.Run(() => { Consultar(); Empaquetar(); });
             respuesta = await Enviar();
             return respuesta;
         }
@@ -145,6 +144,7 @@ namespace PribeVo
                         Conexion.EjecutarQuery(sql, Conf.Datos.CnxVentas, out log);
                         MasterLog.Agregar("MailCli: Mail enviado correctamente a " + String.Join("; ", m.MailDestList.ToArray()) + ".", false);
                     }
+                    else respuesta = false;
                 }
                 catch (Exception ex)
                 {

@@ -47,6 +47,7 @@ namespace PribeVo
         {
             try
             {
+                await TryDisconnectAsync();
                 smtpClient = new SmtpClient();
                 smtpClient.ServerCertificateValidationCallback = MyServerCertificateValidationCallback;
                 await smtpClient.ConnectAsync(servSali, puertSali, ssl);
@@ -150,22 +151,27 @@ namespace PribeVo
                 await smtpClient.SendAsync(mensaje);
                 respuesta = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Rentenor.MasterLogs.MasterLog.Agregar("MailClient: Error al enviar correo. " + ex.Message, false);
             }
             return respuesta;
         }
 
-        public async void Dispose()
+        public void Dispose()
         {
-            await TryDisconnectAsync();
+            TryDisconnectAsync().GetAwaiter().GetResult();
             smtpClient = null;
         }
 
         private async Task TryDisconnectAsync()
         {
-            if (smtpClient != null && smtpClient.IsConnected)
-                await smtpClient.DisconnectAsync(true);
+            try
+            {
+                if (smtpClient != null && smtpClient.IsConnected)
+                    await smtpClient.DisconnectAsync(true).ConfigureAwait(false);
+            }
+            catch (Exception) { }
             smtpClient?.Dispose();
         }
     }

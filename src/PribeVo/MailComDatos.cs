@@ -279,6 +279,7 @@ namespace PribeVo
             }
             catch (Exception ex)
             {
+                MasterLog.Agregar("MailComDatos: Error al generar el PDF del DTE " + Tipo_sii + "-" + Numdoc + ". " + ex.Message + ".", false);
                 Pdf = null;
                 nombrePdf = null;
             }

@@ -52,11 +52,10 @@ namespace PribeVo
         //metodos publicos de la clase
         public async System.Threading.Tasks.Task<bool> Actualizar()
         {
-            // The steps run in order on the calling thread, and only the sending step is awaited.
-            // The method returns false if any send throws.
+            // The steps run in order; querying and packaging run off the calling (window) thread.
+            // The method returns false if any send fails.
             bool respuesta = false;
-            this.Consultar();
-            this.Empaquetar();
+            await System.Threading.Tasks.Task.Run(() => { this.Consultar(); this.Empaquetar(); });
             respuesta = await this.Enviar();
 
             return respuesta;
@@ -179,7 +178,7 @@ namespace PribeVo
                     }
 
                     // When enviado is false, envio_com stays 0, so the DTE is tried again next
-                    // run. The overall result stays true in that case.
+                    // run, and the overall result is false.
                     if (enviado)
                     {
                         string sql = string.Empty;
@@ -190,10 +189,11 @@ namespace PribeVo
                         Conexion.EjecutarQuery(sql, Conf.Datos.CnxVentas, out log);
                         MasterLog.Agregar("MailCom: Mail enviado correctamente a " + String.Join("; ", d.MailDestList.ToArray()) + ".", false);
                     }
+                    else respuesta = false;
                 }
                 catch (Exception ex)
                 {
-                    MasterLog.Agregar("MailCom: Error al enviar correo (" + Path.GetFileName(d.UriPaquete.LocalPath) + "). " + ex.Message + ".", false);
+                    MasterLog.Agregar("MailCom: Error al enviar correo (" + Path.GetFileName(d.UriPaquete?.LocalPath) + "). " + ex.Message + ".", false);
                     respuesta = false;
                     continue;
                 }

@@ -35,7 +35,10 @@ namespace Rentenor.Tests
             Aceptado(250, "10000002-7");   // only the SII publishes its address
             Aceptado(251, "20000009-9");   // known nowhere
 
-            await new MailCli("10000001").Actualizar();
+            var reloj = System.Diagnostics.Stopwatch.StartNew();
+            var envio = new MailCli("10000001").Actualizar();
+            Assert.InRange(reloj.ElapsedMilliseconds, 0, 1000);   // packaging (1.5 s a document) leaves the caller's thread free
+            await envio;
 
             string sobre = Assert.Single(Entorno.Correo("intercambio@empresados.example", "T33F250")).Value;
             Assert.Contains("<EnvioDTE", sobre);
@@ -81,10 +84,12 @@ namespace Rentenor.Tests
             Entorno.SqlEn("PELDAREX_10000001", "DELETE FROM VenDetalle WHERE tipo = 33 AND folio = 260");
             Entorno.SqlEn("PELDAREX_10000001", "INSERT INTO VenDocumentos (tipo, folio, fecha, rut_cliente, razon_cliente, neto, exento, iva, total) VALUES (33, 260, '2026-11-12', '10000002-7', 'EMPRESA DOS SPA', 1000, 0, 190, 1190)");
             Entorno.SqlEn("PELDAREX_10000001", "INSERT INTO VenDetalle (tipo, folio, linea, descripcion, cantidad, precio, monto) VALUES (33, 260, 1, 'Asesoria contable 260', 1, 1000, 1000)");
+            // 259 has no TipoDTE, so its envelope can't be built; the mails after it still go out.
+            Entorno.InsertarDte("10000001", 33, 259, Fecha, 3, "1", Entorno.Cambiar(Entorno.Dte("10000001-9", 33, 259, Fecha, 1000, 0), "<TipoDTE>33</TipoDTE>", ""), "comercial@cliente260.example");
             Aceptado(260, "10000002-7", "comercial@cliente260.example");
             Aceptado(261, "10000002-7", "sin arroba");
 
-            await new MailCom("10000001").Actualizar();
+            Assert.False(await new MailCom("10000001").Actualizar());
 
             var adjuntos = Entorno.Correo("comercial@cliente260.example", "T33F260");
             Assert.Contains("SignatureValue", adjuntos.Values.Single(a => a.Contains("<EnvioDTE")));
@@ -93,8 +98,7 @@ namespace Rentenor.Tests
             Assert.Contains("Factura Electronica", pdf);      // the format in VenFormatos
             Assert.Contains("Avenida Principal 123", pdf);    // sp_Registro_Sel
             Assert.Contains("Asesoria contable 260", pdf);    // sp_VenPlantillaDocumentosWeb
-            Assert.Equal(1, Envio(260)[3]);
-            Assert.Equal(10, Envio(261)[3]);
+            Assert.Equal(new object[] { 0, 1, 10 }, new[] { 259, 260, 261 }.Select(f => Envio(f)[3]).ToArray());
         }
     }
 }

@@ -504,6 +504,7 @@ namespace PribeVo.Configuraciones
                     Rentenor.MasterLogs.MasterLog.Agregar("Error de validación de cuenta de correo.", false);
                     retorno = false;
                 }
+                mail.Dispose();
             }
             catch (Exception)
             {
