@@ -60,6 +60,19 @@ namespace Rentenor.Tests
         }
 
         [Fact]
+        public async Task SiLaConsultaDeVentasFallaElDiaSiguePendiente()
+        {
+            Entorno.Configurar(8, Uno);
+            Entorno.Vaciar("10000001");
+            Entorno.Sql("INSERT INTO xmlrcof_10000001 (fecha_contable, secuencia_envio) VALUES (@p0, 1)", Dia);
+            Conf.Datos.CnxVentas = Entorno.Cnx(clave: "clave-erronea");
+
+            await new GeneradorRCOF("10000001").Actualizar();
+
+            Assert.Equal(DBNull.Value, Entorno.Sql("SELECT fecha_creacion FROM xmlrcof_10000001"));
+        }
+
+        [Fact]
         public async Task ElRcofGeneradoSeEnviaYGuardaSuTrackId()
         {
             await Generar();

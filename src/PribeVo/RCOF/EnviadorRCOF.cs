@@ -116,9 +116,8 @@ namespace PribeVo.RCOF
                         (xDoc, d.NombreArchivo, empresa, x509,
                         produccion, out error, Conf.uriRaiz);
 
-                    // This log reads TrackId and Glosa before the null check below, so a null
-                    // result throws here and goes to the catch.
-                    MasterLog.Agregar( String.Format("EnviadorRCOF: Envio del RCOF ({0}) - Secuencia de envio ({1}), respuesta del SII {2}. Estado: {3}.", d.FechaContable, d.SecuenciaEnvio, resultadoEnvio.TrackId, resultadoEnvio.Glosa));
+                    // A null result logs empty values and is skipped by the check below.
+                    MasterLog.Agregar( String.Format("EnviadorRCOF: Envio del RCOF ({0}) - Secuencia de envio ({1}), respuesta del SII {2}. Estado: {3}.", d.FechaContable, d.SecuenciaEnvio, resultadoEnvio?.TrackId, resultadoEnvio?.Glosa));
 
                     if (resultadoEnvio == null) continue;
                     // A -1 track number leaves the row unchanged, so it is resent on the next run.

@@ -63,7 +63,7 @@ namespace PribeVo.RCOF
             {
                 Consultar();
                 Generar();
-                Guardar();
+                respuesta = Guardar();
             });
 
             return respuesta;
@@ -105,7 +105,10 @@ namespace PribeVo.RCOF
             catch (Exception ex)
             {
                 MasterLog.Agregar("GeneradorRCOF(77): " + ex.Message, false);
+                msgError = ex.Message;
             }
+            // A failed query leaves the date pending, so no empty report is saved for it.
+            if (!String.IsNullOrEmpty(msgError)) { fechaContable = new DateTime(1900, 1, 1); return; }
 
             // The list is cleared before loading so documents already held by this instance are
             // not counted twice.
@@ -154,8 +157,8 @@ namespace PribeVo.RCOF
             try { fechaMax = dtes.Max(x => x.Documento.Encabezado.IdentificacionDTE.FechaEmision); }
             catch (Exception) { fechaMax = fechaContable; }
 
-            rcof.DocumentoConsumoFolios.Caratula.FechaFinal = fechaMin;
-            rcof.DocumentoConsumoFolios.Caratula.FechaInicio = fechaMax;
+            rcof.DocumentoConsumoFolios.Caratula.FechaInicio = fechaMin;
+            rcof.DocumentoConsumoFolios.Caratula.FechaFinal = fechaMax;
             rcof.DocumentoConsumoFolios.Caratula.FechaResolucion = empresa.FechaResolucion;
             rcof.DocumentoConsumoFolios.Caratula.NroResol = empresa.NumeroResolucion;
             rcof.DocumentoConsumoFolios.Caratula.RutEmisor = empresa.Rut_DV;
@@ -271,10 +274,10 @@ namespace PribeVo.RCOF
             rcof_xml = rcof.Firmar(x509.Certificado, "out\\temp\\", "");
         }
         
-        private void Guardar()
+        private bool Guardar()
         {
             if (rcof_xml == null || rcof_xml.Length == 0)
-                return;
+                return false;
 
             //Actualizar la base
             string inicio39 = String.Format("{0}-{1}", rangoInicial39, rangoFinal39);
@@ -323,7 +326,10 @@ namespace PribeVo.RCOF
             if (String.IsNullOrEmpty(msgError))
             {
                 MasterLog.Agregar(String.Format("GeneradorRCOF: Se ha generado correctamente RCOF, fecha contable '{0}'.", fechaContable), false);
+                return true;
             }
+            MasterLog.Agregar(String.Format("GeneradorRCOF: Error al guardar RCOF, fecha contable '{0}'. {1}", fechaContable, msgError), false);
+            return false;
         }
     }
     /// <summary>
