@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Xml.Serialization;
 
 /// <summary>
@@ -40,10 +41,10 @@ public class Acuse
         [XmlElement(ElementName = "descResp", Namespace = "")]
         public string DescResp { get; set; }
         /// <summary>
-        /// Mapped as a single Evento, so only one event element is read from the list.
+        /// One Evento per listaEventosDoc element, in the order of the reply.
         /// </summary>
         [XmlElement(ElementName = "listaEventosDoc", Namespace = "")]
-        public Evento ListaEventosDoc { get; set; }
+        public List<Evento> ListaEventosDoc { get; set; }
     }
 
     public class Evento

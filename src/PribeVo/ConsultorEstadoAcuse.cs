@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
@@ -46,7 +47,8 @@ namespace PribeVo
                     try
                     {
                         Acuse.ReturnData respuesta = LeerRespuesta(LlamarServicio("listarEventosHistDoc", rut, dv, tipo, folio));
-                        Acuse.Evento evento = respuesta.ListaEventosDoc;
+                        // The history runs oldest first: the last event is the receiver's latest.
+                        Acuse.Evento evento = respuesta.ListaEventosDoc?.LastOrDefault();
                         if (evento == null)
                         {
                             MasterLog.Agregar("Acuse: DTE " + tipo + "-" + folio + " sin eventos. " + respuesta.DescResp, false);

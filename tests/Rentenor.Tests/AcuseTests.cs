@@ -25,7 +25,8 @@ namespace Rentenor.Tests
             Entorno.Vaciar("10000001");
             Factura(empresa, 100, 3);
             Factura(empresa, 101, 3);
-            Entorno.RegistrarEvento("10000001", "9", 33, 100, "ACD");
+            Entorno.RegistrarEvento("10000001", "9", 33, 100, "ERM");
+            Entorno.RegistrarEvento("10000001", "9", 33, 100, "ACD");   // the latest of the history
 
             PasarCiclo(empresa);
             Assert.Equal("ACD", Valor("10000001", "estado_acuse", 100));
