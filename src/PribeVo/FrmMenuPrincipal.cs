@@ -259,7 +259,7 @@ namespace PribeVo
             System.Diagnostics.Process p = new System.Diagnostics.Process();
             p.StartInfo = new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = path };
             p.Start();
-            p.WaitForExit();
+            Task.Run(() => p.WaitForExit());
         }
 
         async Task<bool> TiempoEspera()
