@@ -1,4 +1,4 @@
-// Jobs 12 (ConsultorEstadoAcuse: the receiver's event from listarEventosHistDoc) and 20 (the hidden "Pruebas" button, ConsFechReceDTE_SII).
+// ConsultorEstadoAcuse (the receiver's event from listarEventosHistDoc) and the hidden "Pruebas" button (ConsFechReceDTE_SII).
 using System;
 using System.Linq;
 using PribeVo;

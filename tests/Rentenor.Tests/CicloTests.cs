@@ -1,4 +1,4 @@
-// Job 11 (Iniciar / Detener and the instance's flag in rentenorStatus read by DebugMode), through the main window's button.
+// Iniciar / Detener and the instance's flag in rentenorStatus read by DebugMode, through the main window's button.
 using System;
 using System.Windows.Forms;
 using PribeVo.Configuraciones;

@@ -1,4 +1,4 @@
-// Jobs 2 to 10 (log pane, configuration tab, its wizards, Guardar, help, layout), through FrmMenuPrincipal as a user drives it.
+// Log pane, configuration tab, its wizards, Guardar, help and layout, through FrmMenuPrincipal as a user drives it.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Jobs 18 (MailCli: the signed envelope to the receiver's exchange address) and 19 (MailCom: envelope and PDF to correo_com), each worker as the cycle starts it.
+// MailCli (the signed envelope to the receiver's exchange address) and MailCom (envelope and PDF to correo_com), each worker as the cycle starts it.
 using System;
 using System.Linq;
 using System.Threading.Tasks;

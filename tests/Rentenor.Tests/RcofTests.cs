@@ -1,4 +1,4 @@
-// Jobs 15 (GeneradorRCOF), 16 (EnviadorRCOF) and 17 (ConsEstadoRCOF): the day's folio-consumption report built, sent and judged, each worker as the cycle starts it.
+// GeneradorRCOF, EnviadorRCOF and ConsEstadoRCOF: the day's folio-consumption report built, sent and judged, each worker as the cycle starts it.
 using System;
 using System.Linq;
 using System.Threading.Tasks;

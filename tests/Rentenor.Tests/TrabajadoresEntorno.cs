@@ -1,4 +1,4 @@
-// Set-up for the tests of the per-company workers (jobs 13 to 19): envelopes uploaded to the SII stand-in, rows read back, mails the SMTP stand-in saved.
+// Set-up for the tests of the per-company workers: envelopes uploaded to the SII stand-in, rows read back, mails the SMTP stand-in saved.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -1,4 +1,4 @@
-// Jobs 13 (ConsultorEnviosFacturas: invoice status) and 14 (ReenvioBoletas: boleta resend), each worker as the cycle starts it.
+// ConsultorEnviosFacturas (invoice status) and ReenvioBoletas (boleta resend), each worker as the cycle starts it.
 using System;
 using System.Threading.Tasks;
 using PribeVo;

@@ -1,4 +1,4 @@
-// Jobs 1 (start) and 4 (instance selector), through the main window as the program opens it.
+// Start and the instance selector, through the main window as the program opens it.
 using System.Diagnostics;
 using System.Windows.Forms;
 using Xunit;
