@@ -35,10 +35,10 @@ namespace PribeVo
             this.rut = rut;
             // Company data and certificate come from the shared configuration, so a rut not
             // present there yields whatever ObtenerEmpresa returns for it.
-            empresa = ((ConfDatos)Conf.Datos).ObtenerEmpresa(rut);
+            empresa = Conf.Datos.ObtenerEmpresa(rut);
 
             //certificado
-            x509 = ((ConfDatos)Conf.Datos).X509;
+            x509 = Conf.Datos.X509;
         }
 
         //ACTUALIZA LOS DATOS DE LA EMPRESA
@@ -70,7 +70,7 @@ namespace PribeVo
             try
             {
                 MasterLog.Agregar("Cons: Consultando estado DTE de la empresa " + rut + ".", false);
-                dttDatos = Conexion.ObtenerDatos(strSQL, ((ConfDatos)Conf.Datos).CnxVentas, out strErr);
+                dttDatos = Conexion.ObtenerDatos(strSQL, Conf.Datos.CnxVentas, out strErr);
                 MasterLog.Agregar("Cons: Se obtuvieron (" + dttDatos.Rows.Count + ") dte para consultar.", false);
             }
             catch (Exception ex)
@@ -105,11 +105,11 @@ namespace PribeVo
         private void ConsultarSII()
         {
             // Any value other than exactly "SI" selects the certification environment.
-            bool esProduccion = (((ConfDatos)Conf.Datos).Produccion == "SI") ? true : false;
+            bool esProduccion = Conf.Datos.Produccion == "SI";
             // The session token is cached in a file beside the application root and shared between
             // calls.
             string pathToken = Conf.uriRaiz.LocalPath + "tknFacturas.dat";
-            X509Certificate2 certificado_X509 = ((ConfDatos)Conf.Datos).X509.Certificado;
+            X509Certificate2 certificado_X509 = Conf.Datos.X509.Certificado;
             string dv = empresa.DV;
             foreach (ConsEnviosFacturasDatos sobre in datos)
             {
@@ -253,13 +253,13 @@ namespace PribeVo
                     // Pending rows only get their remark refreshed, keeping estado_sii at '2'.
                     if (estadoSQL == "2")
                     {
-                        Conexion.EjecutarQuery("UPDATE  xmlventas_" + rut + " SET motivo_sii='" + glosa + " | " + complemento + "' WHERE tipo_sii=" + sobre.Tipo_sii + " AND numdoc = " + sobre.Numdoc, ((ConfDatos)Conf.Datos).CnxVentas, out string respuesta);
+                        Conexion.EjecutarQuery("UPDATE  xmlventas_" + rut + " SET motivo_sii='" + glosa + " | " + complemento + "' WHERE tipo_sii=" + sobre.Tipo_sii + " AND numdoc = " + sobre.Numdoc, Conf.Datos.CnxVentas, out string respuesta);
                     }
                     else
                     {
                         // Stores the verdict together with the remark and the short summary,
                         // separated by " | ".
-                        Conexion.EjecutarQuery("UPDATE  xmlventas_" + rut + " SET estado_sii = " + estadoSQL + ", motivo_sii='" + glosa + " | " + complemento + "' WHERE tipo_sii=" + sobre.Tipo_sii + " AND numdoc = " + sobre.Numdoc, ((ConfDatos)Conf.Datos).CnxVentas, out string respuesta);
+                        Conexion.EjecutarQuery("UPDATE  xmlventas_" + rut + " SET estado_sii = " + estadoSQL + ", motivo_sii='" + glosa + " | " + complemento + "' WHERE tipo_sii=" + sobre.Tipo_sii + " AND numdoc = " + sobre.Numdoc, Conf.Datos.CnxVentas, out string respuesta);
                     }
                 }
                 catch (Exception ex)

@@ -109,10 +109,10 @@ namespace PribeVo.Ayudantes
         private void cmbSuscriptores_SelectedIndexChanged(object sender, EventArgs e)
         {
             this.tbxDescripcion.Clear();
+            ComboBox comboBox = (ComboBox)sender;
             // Index 0 is the 'Seleccione' placeholder row. The description is cleared first so an
             // earlier company name does not stay on screen.
-            if (((ComboBox)sender).SelectedIndex == 0) return;
-            ComboBox comboBox = (ComboBox)sender;
+            if (comboBox.SelectedIndex == 0) return;
             int idx = comboBox.SelectedIndex;
             // Doubling single quotes keeps the value inside the SQL literal. The trailing '%'
             // makes this a prefix match, so TOP(1) returns one row even when several match.

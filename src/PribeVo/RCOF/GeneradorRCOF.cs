@@ -46,9 +46,9 @@ namespace PribeVo.RCOF
         public GeneradorRCOF(string rut)
         {
             this.rut = rut;
-            empresa = ((ConfDatos)Conf.Datos).ObtenerEmpresa(rut);
-            x509 = ((ConfDatos)Conf.Datos).X509;
-            uriEsquema = ((ConfDatos)Conf.Datos).UriEsquemas;
+            empresa = Conf.Datos.ObtenerEmpresa(rut);
+            x509 = Conf.Datos.X509;
+            uriEsquema = Conf.Datos.UriEsquemas;
         }
         public async Task<bool> Actualizar()
         {
@@ -78,7 +78,7 @@ namespace PribeVo.RCOF
             {
                 MasterLog.Agregar("GeneradorRCOF: Consultando fecha contable a generar RCOF del " + rut + ".", false);
 
-                string resultado = Conexion.ObtenerValor(sql, ((ConfDatos)Conf.Datos).CnxRCOF, out msgError);
+                string resultado = Conexion.ObtenerValor(sql, Conf.Datos.CnxRCOF, out msgError);
                 if(!String.IsNullOrEmpty(resultado))
                     fechaContable = Convert.ToDateTime(resultado);
 
@@ -99,7 +99,7 @@ namespace PribeVo.RCOF
             {
                 MasterLog.Agregar("GeneradorRCOF: Consultando DTE para generar RCOF '" + fechaContable.ToShortDateString() + "' de la empresa " + rut + ".", false);
 
-                dtdtes = Conexion.ObtenerDatos(sqlDtes, ((ConfDatos)Conf.Datos).CnxVentas, out msgError);
+                dtdtes = Conexion.ObtenerDatos(sqlDtes, Conf.Datos.CnxVentas, out msgError);
                 MasterLog.Agregar(String.Format("GeneradorRCOF: Se obtuvieron ({0}) dte para generar RCOF.", dtdtes.Rows.Count), false);
             }
             catch (Exception ex)
@@ -197,7 +197,7 @@ namespace PribeVo.RCOF
                 MntIva = mntIva39,
                 MntNeto = mntNeto39,
                 MntTotal = totalTotal39,
-                TasaIVA = (double)19,
+                TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._39
             };
             // Only a non-zero start and end give a folio range; 0 means no folios of this type
@@ -226,7 +226,7 @@ namespace PribeVo.RCOF
                 MntIva = 0,
                 MntNeto = 0,
                 MntTotal = totalTotal41,
-                TasaIVA = (double)19,
+                TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._41
             };
             if (rangoInicial41 != 0 & rangoFinal41 != 0)
@@ -256,7 +256,7 @@ namespace PribeVo.RCOF
                 MntIva = mntIva61,
                 MntNeto = mntNeto61,
                 MntTotal = totalTotal61,
-                TasaIVA = (double)19,
+                TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._61
             };
             if (rangoInicial61 != 0 & rangoFinal61 != 0)
@@ -321,7 +321,7 @@ namespace PribeVo.RCOF
             param.Add(new SqlParameter("@fecha_contable", fechaContable.ToShortDateString()));
             param.Add(new SqlParameter("@secuencia_envio", rcof.DocumentoConsumoFolios.Caratula.SecEnvio));
 
-            Conexion.ObtenerValor(sql, ((ConfDatos)Conf.Datos).CnxRCOF, param, CommandType.Text, out msgError);
+            Conexion.ObtenerValor(sql, Conf.Datos.CnxRCOF, param, CommandType.Text, out msgError);
 
             if (String.IsNullOrEmpty(msgError))
             {

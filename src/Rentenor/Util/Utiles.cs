@@ -166,7 +166,7 @@ namespace Rentenor.Util
         {
             // Requires at least one character before '@' and a domain of letters, digits and
             // hyphens with optional dot-separated parts.
-            return System.Text.RegularExpressions.Regex.IsMatch((string)correo, @"^[a-zA-Z0-9.!#$%&'*+/=?^_`{|}~-]+@[a-zA-Z0-9-]+(?:\.[a-zA-Z0-9-]+)*$");
+            return System.Text.RegularExpressions.Regex.IsMatch(correo, @"^[a-zA-Z0-9.!#$%&'*+/=?^_`{|}~-]+@[a-zA-Z0-9-]+(?:\.[a-zA-Z0-9-]+)*$");
         }
 
         internal static string ObtenerCorreoBD(string rut_dv)
