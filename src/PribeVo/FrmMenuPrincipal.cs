@@ -215,8 +215,7 @@ namespace PribeVo
                     // the current Actualizar finish and only takes effect between companies.
                     if (detener) { break; }
 
-                    ConsultorEstadoAcuse consultorAcuse = new ConsultorEstadoAcuse(empresa.Rut, empresa.DV);
-                    await consultorAcuse.Actualizar();
+                    await new ConsultorEstadoAcuse(empresa.Rut, empresa.DV).Actualizar();
                     await new ConsultorEnviosFacturas(empresa.Rut).Actualizar();
                     await new ReenvioBoletas(empresa.Rut).Actualizar();
                     await new GeneradorRCOF(empresa.Rut).Actualizar();
@@ -244,11 +243,9 @@ namespace PribeVo
 
         private async void btnPrueba_Click(object sender, EventArgs e)
         {
-            string log = string.Empty;
             foreach (Suscriptor empresa in Conf.Datos.Empresas)
             {
-                PribeVo.ConsultorFechasDTE_SII.ConsFechReceDTE_SII consFechas = new PribeVo.ConsultorFechasDTE_SII.ConsFechReceDTE_SII(empresa.Rut);
-                await consFechas.Actualizar();
+                await new PribeVo.ConsultorFechasDTE_SII.ConsFechReceDTE_SII(empresa.Rut).Actualizar();
             }
         }
 
@@ -349,7 +346,7 @@ namespace PribeVo
 
             string contraseña = Microsoft.VisualBasic.Interaction.InputBox("Introduzca clave del certificado", "Asistente certificado", string.Empty, -1, -1);
 
-            if (!X509Handler.ComprobarX509(archivo.FileName, contraseña))
+            if (!X509Handler.ComprobarX509(path, contraseña))
             {
                 MessageBox.Show("Ocurrieron problemas para cargar el certificado, verifique la contraseña y/o extensión del archivo. Ej. (*.pfx)");
                 return;
@@ -408,15 +405,11 @@ namespace PribeVo
 
         private void btnConfAgregarSuscriptor_Click(object sender, EventArgs e)
         {
-            string numeroCliente = string.Empty;
-            string servicio = string.Empty;
-
             ayuSuscriptores suscriptoresForm = new ayuSuscriptores();
-            Suscriptor suscriptor = new Suscriptor();
-            suscriptoresForm.ShowDialog(Conf.Datos.CnxVentas, Conf.Datos.CnxContribuyentes, out suscriptor);
+            suscriptoresForm.ShowDialog(Conf.Datos.CnxVentas, Conf.Datos.CnxContribuyentes, out Suscriptor suscriptor);
 
             // A null subscriber means the dialog returned none, and no row is added.
-            if (!(suscriptor == null))
+            if (suscriptor != null)
             {
                 // Values must follow the grid column order: Rut, DV, description, resolution
                 // number, resolution date, RCOF.

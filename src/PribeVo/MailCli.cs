@@ -42,11 +42,8 @@ namespace PribeVo
         #region Metodos
         public async Task<bool> Actualizar()
         {
-            bool respuesta = false;
-
             await Task.Run(() => { Consultar(); Empaquetar(); });
-            respuesta = await Enviar();
-            return respuesta;
+            return await Enviar();
         }
         private void Consultar()
         {
@@ -138,9 +135,8 @@ namespace PribeVo
 
                     if (enviado)
                     {
-                        string sql = string.Empty;
                         string log = string.Empty;
-                        sql = "UPDATE  xmlventas_" + rut + " SET  envio_cli = 1, correo_cli = '" + (m.MailDestCont ?? string.Empty).Replace("'", "''") + "', envioDTEID_cliente = '" + m.EnvioDTEID + "', nmbEnvioCliente = '" + m.NombreArchivo() + "' WHERE tipo_sii = " + m.Tipo_sii + " AND numdoc = " + m.Numdoc;
+                        string sql = "UPDATE  xmlventas_" + rut + " SET  envio_cli = 1, correo_cli = '" + (m.MailDestCont ?? string.Empty).Replace("'", "''") + "', envioDTEID_cliente = '" + m.EnvioDTEID + "', nmbEnvioCliente = '" + m.NombreArchivo() + "' WHERE tipo_sii = " + m.Tipo_sii + " AND numdoc = " + m.Numdoc;
                         Conexion.EjecutarQuery(sql, Conf.Datos.CnxVentas, out log);
                         MasterLog.Agregar("MailCli: Mail enviado correctamente a " + String.Join("; ", m.MailDestList.ToArray()) + ".", false);
                     }

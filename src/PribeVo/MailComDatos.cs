@@ -130,7 +130,7 @@ namespace PribeVo
             this.tipo_sii = tipo_sii;
             this.numdoc = numdoc;
 
-            var fecha = DateTime.Now.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture) ?? "";
+            var fecha = DateTime.Now.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
             UriMailRutFecha = new Uri(Path.Combine(uriMailRut.LocalPath, fecha + @"\"));
             uriDTE = new Uri(Path.Combine(UriMailRutFecha.LocalPath, "dte_" + tipo_sii + "_" + numdoc + ".xml"));
 
@@ -174,8 +174,7 @@ namespace PribeVo
                 rutDvRemi = xmlR.Documento.Encabezado.Emisor.Rut;
                 mailRemi = Conf.Datos.CuentMail;
 
-                AyuRut ayuRut = new AyuRut(rutDvRemi);
-                rutRemi = ayuRut.Numero.ToString();
+                rutRemi = new AyuRut(rutDvRemi).Numero.ToString();
 
                 nombDest = xmlR.Documento.Encabezado.Receptor.RazonSocial;
                 rutDvDest = xmlR.Documento.Encabezado.Receptor.Rut;
@@ -225,11 +224,10 @@ namespace PribeVo
                 SqlConnection sqlCon = new SqlConnection(conexion);
                 DataSet ds1 = new DataSet();
                 byte[] archivo;
-                SqlDataAdapter sqlDa = null;
 
                 //se busca primero la versión del archivo en la tabla de cada cliente
                 string sqlFormato = "Select nombre_archivo as nombre,archivo FROM VenFormatos WHERE nombre_archivo= @nombre";
-                sqlDa = new SqlDataAdapter(sqlFormato, sqlCon);
+                SqlDataAdapter sqlDa = new SqlDataAdapter(sqlFormato, sqlCon);
                 sqlDa.SelectCommand.Parameters.AddWithValue("@nombre", "DocVen" + Tipo_sii + "-1");
                 sqlDa.Fill(ds1, "Archivos");
 
@@ -239,7 +237,7 @@ namespace PribeVo
                 }
 
                 archivo = (byte[])ds1.Tables[0].Rows[0]["archivo"];
-                StiReport sr = new StiReport { };
+                StiReport sr = new StiReport();
 
                 sr.Load(archivo);
 

@@ -54,11 +54,8 @@ namespace PribeVo
         {
             // The steps run in order; querying and packaging run off the calling (window) thread.
             // The method returns false if any send fails.
-            bool respuesta = false;
             await System.Threading.Tasks.Task.Run(() => { this.Consultar(); this.Empaquetar(); });
-            respuesta = await this.Enviar();
-
-            return respuesta;
+            return await this.Enviar();
         }
 
         //metodos privados de la clase
@@ -181,11 +178,10 @@ namespace PribeVo
                     // run, and the overall result is false.
                     if (enviado)
                     {
-                        string sql = string.Empty;
                         string log = string.Empty;
 
                         //actualizar en base de datos que fue enviado
-                        sql = "UPDATE  xmlventas_" + rut + " SET  envio_com = 1 WHERE tipo_sii = " + d.Tipo_sii + " AND numdoc = " + d.Numdoc + "";
+                        string sql = "UPDATE  xmlventas_" + rut + " SET  envio_com = 1 WHERE tipo_sii = " + d.Tipo_sii + " AND numdoc = " + d.Numdoc + "";
                         Conexion.EjecutarQuery(sql, Conf.Datos.CnxVentas, out log);
                         MasterLog.Agregar("MailCom: Mail enviado correctamente a " + String.Join("; ", d.MailDestList.ToArray()) + ".", false);
                     }

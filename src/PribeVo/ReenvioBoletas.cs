@@ -46,13 +46,12 @@ namespace PribeVo
         //Metodos publicos de la clase
         public async System.Threading.Tasks.Task<bool> Actualizar()
         {
-            bool respuesta = false;
             // Only these company ruts are processed. For any other rut Actualizar returns at once
             // without touching the database.
             List<string> rutValidos = new List<string>{ "10000001", "10000002", "10000003", "10000004", "10000005", "10000006", "10000007"};
 
             if (!rutValidos.Exists(x => x == rut))
-                return respuesta;
+                return false;
 
             // The three steps must run in this order on one background thread. Empaquetar reads
             // the list that Consultar fills, and Reenviar reads UriPaquete and
@@ -65,7 +64,7 @@ namespace PribeVo
             });
             // This is false in every case, so callers cannot use it to tell whether anything was
             // resent.
-            return respuesta;
+            return false;
         }
 
         //metodos privados de la clase
@@ -162,10 +161,9 @@ namespace PribeVo
 
                     //envia sobre de boletas a sii
                     MasterLog.Agregar("ReenvioBoletas: Realizando reenvio de sóbre (" + Path.GetFileName(d.UriPaquete.LocalPath) + ").", false);
-                    EnvioBoletaResult respuestaSii = new EnvioBoletaResult();
                     // The token file sits in the dated folder, so every item created on the same
                     // day shares one cached token.
-                    respuestaSii = ChileSystems.DTE.WS.EnvioBoleta.EnvioBoleta.Enviar(empresa, d.UriPaquete.LocalPath, x509, produccion, out log, d.UriReenviosRutFecha.LocalPath + "tknBoletas.dat");
+                    EnvioBoletaResult respuestaSii = ChileSystems.DTE.WS.EnvioBoleta.EnvioBoleta.Enviar(empresa, d.UriPaquete.LocalPath, x509, produccion, out log, d.UriReenviosRutFecha.LocalPath + "tknBoletas.dat");
                     MasterLog.Agregar($"ReenvioBoletas: Reenvio de sóbre ({Path.GetFileName(d.UriPaquete.LocalPath)}), respuesta del SII {respuestaSii.trackid}. Estado: {respuestaSii.Glosa}.", false);
 
                     //valida que contenga el trackid

@@ -231,9 +231,7 @@ namespace PribeVo.Configuraciones
         public string Obtener(object nombre)
         {
             string valor = string.Empty;
-            Type tipo = this.GetType();
-            System.Reflection.PropertyInfo[] propiedades = tipo.GetProperties();
-            foreach (System.Reflection.PropertyInfo prop in propiedades)
+            foreach (System.Reflection.PropertyInfo prop in GetType().GetProperties())
             {
                 try
                 {
@@ -267,9 +265,7 @@ namespace PribeVo.Configuraciones
         /// </summary>
         public void Establecer(object nombre, object valor)
         {
-            Type tipo = this.GetType();
-            System.Reflection.PropertyInfo[] propiedades = tipo.GetProperties();
-            foreach (System.Reflection.PropertyInfo prop in propiedades)
+            foreach (System.Reflection.PropertyInfo prop in GetType().GetProperties())
             {
                 try
                 {
@@ -311,11 +307,9 @@ namespace PribeVo.Configuraciones
 
             try
             {
-                Uri ruta = new Uri(urlCert);
-                string clave = claveCert;
                 // On failure x509 keeps its previous instance. This is why Validar reads
                 // EsValidoAhora only after this method returns true.
-                x509 = new X509(X509Handler.ObtenerX509(ruta, clave));
+                x509 = new X509(X509Handler.ObtenerX509(new Uri(urlCert), claveCert));
             }
             catch (Exception ex)
             {

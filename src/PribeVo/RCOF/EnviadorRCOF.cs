@@ -40,16 +40,14 @@ namespace PribeVo.RCOF
         public async Task<bool> Actualizar()
         {
             // Always returns false; the result says nothing about whether any report was sent.
-            bool respuesta = false;
-
-            if (empresa.EmiteRCOF != "SI") return respuesta;
+            if (empresa.EmiteRCOF != "SI") return false;
 
             await Task.Run(() => {
                 Consultar();
                 EnviarRCOF();
             });
 
-            return respuesta;
+            return false;
         }
 
         private void Consultar()
@@ -106,10 +104,8 @@ namespace PribeVo.RCOF
 
                 	MasterLog.Agregar( String.Format("EnviadorRCOF: Realizando reenvio de RCOF ({0}) - Secuencia envio ({1}).", d.FechaContable, d.SecuenciaEnvio));
 
-                    byte[] arrByte = d.rcof;
-
                     //Conversion de caracteres para decodificar los tildes
-                    string xmlRCOF = Encoding.GetEncoding("ISO-8859-1").GetString(arrByte);
+                    string xmlRCOF = Encoding.GetEncoding("ISO-8859-1").GetString(d.rcof);
 
                     var xDoc = XDocument.Parse(xmlRCOF, LoadOptions.PreserveWhitespace);
                     EnvioDTEResult resultadoEnvio = EnvioDTE.EnviarXDocument

@@ -35,10 +35,9 @@ namespace Rentenor.MasterLogs
                 // codigo is always '500'; quotes in the message are doubled so it stays inside the
                 // SQL literal.
                 string msjSQL = $"INSERT INTO rentenorLogs (codigo, mensaje) values ('500', 'Rentenor Contribuyente({Conf.instancia}): {msj.Replace("'", "''")}')";
-                var coneccion = Conf.Datos.CnxLogs;
                 // msj is reused as the error output, so a non-empty value afterwards is the
                 // insert's error and is shown.
-                Util.Conexion.EjecutarQuery(msjSQL, coneccion, out msj);
+                Util.Conexion.EjecutarQuery(msjSQL, Conf.Datos.CnxLogs, out msj);
                 if (msj != string.Empty) SoloNotificar(msj);
             }
         }

@@ -40,7 +40,7 @@ namespace Rentenor.Util
 
         internal void GrabarIni(string Seccion, string Llave, string Valor)
         {
-            long i = WritePrivateProfileString(Seccion, Llave, Valor, ruta);
+            WritePrivateProfileString(Seccion, Llave, Valor, ruta);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Rentenor.Util
         {
             // '=' in the encrypted text is replaced by '|' before writing, and LeerIniDec reverses
             // this swap.
-            long i = WritePrivateProfileString(Seccion, Llave, SIMPLE_API.Security.Encrypt.RijndaelEncripter.EncryptStringAES(Valor, "CLAVE_CIFRADO_PLACEHOLDER").Replace("=", "|"), ruta);
+            WritePrivateProfileString(Seccion, Llave, SIMPLE_API.Security.Encrypt.RijndaelEncripter.EncryptStringAES(Valor, "CLAVE_CIFRADO_PLACEHOLDER").Replace("=", "|"), ruta);
         }
 
     }
