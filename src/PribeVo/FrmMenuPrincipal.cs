@@ -132,10 +132,10 @@ namespace PribeVo
         /// are the ones the click handler compares, so they must stay in step. DoEvents repaints
         /// the new text before any long work starts.
         /// </summary>
-        private bool Estado(EnumEstado TipoAcceso)
+        private bool Estado(EnumEstado tipoAcceso)
         {
             bool aceptado = false;
-            if (TipoAcceso == EnumEstado.Normal)
+            if (tipoAcceso == EnumEstado.Normal)
             {
                 btnPrinIniciar.Text = "Iniciar";
                 // Returning to Normal also clears any pending stop request.
@@ -143,7 +143,7 @@ namespace PribeVo
                 aceptado = true;
                 this.estado = EnumEstado.Normal;
             }
-            if (TipoAcceso == EnumEstado.Configurando)
+            if (tipoAcceso == EnumEstado.Configurando)
             {
                 // Refusal is based on the button text, not on the estado field.
                 if (btnPrinIniciar.Text == "Detener")
@@ -154,7 +154,7 @@ namespace PribeVo
                 this.estado = EnumEstado.Configurando;
                 aceptado = true;
             }
-            if (TipoAcceso == EnumEstado.Actualizando)
+            if (tipoAcceso == EnumEstado.Actualizando)
             {
                 btnPrinIniciar.Enabled = true;
                 btnPrinIniciar.Text = "Detener";
@@ -162,7 +162,7 @@ namespace PribeVo
                 aceptado = true;
                 this.estado = EnumEstado.Actualizando;
             }
-            if (TipoAcceso == EnumEstado.DeteniendoActualizacion)
+            if (tipoAcceso == EnumEstado.DeteniendoActualizacion)
             {
                 btnPrinIniciar.Text = "Deteniendo";
                 detener = true;

@@ -119,7 +119,7 @@ namespace PribeVo
                         Destinatario = m.RutDvDest,
                         MailDest = m.MailDestList,
                         Asunto = "Envio de documento electrónico",
-                        Html = MailComTemplate.ObtenerHTML(m.Tipo_sii, m.Numdoc, m.NombRemi, m.NombDest, m.codigo),
+                        Html = MailComTemplate.ObtenerHTML(m.Tipo_sii, m.Numdoc, m.NombRemi, m.NombDest, m.Codigo),
                         Adjunto = new System.Collections.Generic.List<string>() { m.UriPaquete.LocalPath }
                     };
 

@@ -61,7 +61,7 @@ namespace PribeVo
         /// This takes the first run of 4 to 9 digits from the sender's rut, pads it to 9 digits and
         /// appends the hash. For example, 7654321 becomes 007654321 followed by the hash.
         /// </summary>
-        public string codigo { get => "http://www.erpdocs.example/pdf/dte/" + System.Text.RegularExpressions.Regex.Match(rutDvRemi, @"\d{4,9}").ToString().PadLeft(9,'0') + hash; }
+        public string Codigo { get => "http://www.erpdocs.example/pdf/dte/" + System.Text.RegularExpressions.Regex.Match(rutDvRemi, @"\d{4,9}").ToString().PadLeft(9,'0') + hash; }
         public bool DatosOK { get => datosOK; set => datosOK = value; }
         public List<string> MailDestList { get => mailDestList; set => mailDestList = value; }
         public string EnvioDTEID { get => envioDTEID; set => envioDTEID = value; }
@@ -80,10 +80,10 @@ namespace PribeVo
             this.tipo_sii = tipo_sii;
             this.numdoc = numdoc;
             // variables utilizadas
-            string dateFecha = DateTime.Now.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
+            string fecha = DateTime.Now.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
             // The folder name uses dd-MM-yyyy with the invariant culture, so the path does not
             // depend on the machine's date settings.
-            this.UriMailRutFecha = new Uri(Path.Combine(uriMailRut.LocalPath, dateFecha + "\\"));
+            this.UriMailRutFecha = new Uri(Path.Combine(uriMailRut.LocalPath, fecha + "\\"));
             this.uriDTE = new Uri(Path.Combine(UriMailRutFecha.LocalPath, "dte_" + tipo_sii + "_" + numdoc + ".xml"));
             this.hash = hash;
             // directorio para xml de DTE
@@ -118,15 +118,15 @@ namespace PribeVo
             {
                 // The DTE bytes are decoded as ISO-8859-1 before they are deserialized.
                 string xml = Encoding.GetEncoding("ISO-8859-1").GetString(dte);
-                DTE c = XmlHandler.DeserializeFromString<DTE>(xml);
+                DTE documento = XmlHandler.DeserializeFromString<DTE>(xml);
 
 
-                this.nombRemi = c.Documento.Encabezado.Emisor.RazonSocial;
-                this.rutDvRemi = c.Documento.Encabezado.Emisor.Rut;
+                this.nombRemi = documento.Documento.Encabezado.Emisor.RazonSocial;
+                this.rutDvRemi = documento.Documento.Encabezado.Emisor.Rut;
                 this.mailRemi = Conf.Datos.CuentMail;
 
-                this.nombDest = c.Documento.Encabezado.Receptor.RazonSocial;
-                this.rutDvDest = c.Documento.Encabezado.Receptor.Rut;
+                this.nombDest = documento.Documento.Encabezado.Receptor.RazonSocial;
+                this.rutDvDest = documento.Documento.Encabezado.Receptor.Rut;
 
                 //MAIL INTERCAMBIO
                 string rutSql = (rutDvDest ?? string.Empty).Replace("'", "''");

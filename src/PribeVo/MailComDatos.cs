@@ -99,7 +99,7 @@ namespace PribeVo
         {
             get { return hash; }
         }
-        public string codigo
+        public string Codigo
         {
             get { return "http://www.dte-portal.example/pdf/dte/" + Regex.Match(rutDvRemi, @"\d{4,9}").ToString().PadLeft(9, '0') + hash; }
         }
@@ -168,30 +168,30 @@ namespace PribeVo
             try
             {
                 string xml = Encoding.GetEncoding("ISO-8859-1").GetString(dte);
-                ChileSystems.DTE.Engine.Documento.DTE xmlR = XmlHandler.DeserializeFromString<ChileSystems.DTE.Engine.Documento.DTE>(xml);
+                ChileSystems.DTE.Engine.Documento.DTE documento = XmlHandler.DeserializeFromString<ChileSystems.DTE.Engine.Documento.DTE>(xml);
 
-                nombRemi = xmlR.Documento.Encabezado.Emisor.RazonSocial;
-                rutDvRemi = xmlR.Documento.Encabezado.Emisor.Rut;
+                nombRemi = documento.Documento.Encabezado.Emisor.RazonSocial;
+                rutDvRemi = documento.Documento.Encabezado.Emisor.Rut;
                 mailRemi = Conf.Datos.CuentMail;
 
                 rutRemi = new AyuRut(rutDvRemi).Numero.ToString();
 
-                nombDest = xmlR.Documento.Encabezado.Receptor.RazonSocial;
-                rutDvDest = xmlR.Documento.Encabezado.Receptor.Rut;
+                nombDest = documento.Documento.Encabezado.Receptor.RazonSocial;
+                rutDvDest = documento.Documento.Encabezado.Receptor.Rut;
 
                 string error = string.Empty;
                 if (Conf.Datos.Produccion == "SI")
                 {
-                    foreach (var w in mailDestCont.Split(';'))
+                    foreach (var correo in mailDestCont.Split(';'))
                     {
-                        if (Utiles.ValidarCorreo(w.Trim())) MailDestList.Add(w.Trim());
+                        if (Utiles.ValidarCorreo(correo.Trim())) MailDestList.Add(correo.Trim());
                     }
                 }
                 else
                 {
-                    foreach (var w in Conf.Datos.CuentMailDest.Split(';'))
+                    foreach (var correo in Conf.Datos.CuentMailDest.Split(';'))
                     {
-                        if (Utiles.ValidarCorreo(w.Trim())) MailDestList.Add(w.Trim());
+                        if (Utiles.ValidarCorreo(correo.Trim())) MailDestList.Add(correo.Trim());
                     }
                 }
 

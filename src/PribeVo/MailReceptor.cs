@@ -78,9 +78,9 @@ namespace PribeVo
                 dtOrigen = Conexion.ObtenerDatos(sql, Conf.Datos.CnxVentas, out log);
                 MasterLog.Agregar($"MailCom: Se obtuvieron ({dtOrigen.Rows.Count}) dte para reenviar.", false);
             }
-            catch (Exception l)
+            catch (Exception ex)
             {
-                MasterLog.Agregar("MailCom:(63): " + l.Message, false);
+                MasterLog.Agregar("MailCom:(63): " + ex.Message, false);
             }
 
             datos.Clear();
@@ -94,11 +94,11 @@ namespace PribeVo
 
                     if (!md.DatosOK)
                     {
-                        string log2 = string.Empty;
+                        string log = string.Empty;
                         // envio_com 10 keeps rows with no usable address out of later runs, so
                         // they are not retried every cycle.
-                        string sq2 = "UPDATE  xmlventas_" + rut + " SET  envio_com = 10 WHERE tipo_sii = " + r["tipo_sii"].ToString() + " AND numdoc = " + r["numdoc"].ToString() + "";
-                        Rentenor.Util.Conexion.EjecutarQuery(sq2, Conf.Datos.CnxVentas, out log2);
+                        string editar = "UPDATE  xmlventas_" + rut + " SET  envio_com = 10 WHERE tipo_sii = " + r["tipo_sii"].ToString() + " AND numdoc = " + r["numdoc"].ToString() + "";
+                        Rentenor.Util.Conexion.EjecutarQuery(editar, Conf.Datos.CnxVentas, out log);
                         MasterLog.Agregar("MailCom(79): Error al cargar dte " + r["tipo_sii"].ToString() + "-" + r["numdoc"].ToString() + "-" + rut + " en memoria.", false);
                         continue;
                     }
@@ -131,9 +131,9 @@ namespace PribeVo
                     d.EnvioDTEID = empa.Paquete.SetDTE.Id;
                     MasterLog.Agregar("MailCom: Sóbre generado correctamente (" + Path.GetFileName(d.UriPaquete.LocalPath) + ").", false);
                 }
-                catch (Exception l)
+                catch (Exception ex)
                 {
-                    MasterLog.Agregar("MailCom: Error al generar el sóbre (" + Path.GetFileName(d.UriDTE.LocalPath) + "). " + l.Message + ".", false);
+                    MasterLog.Agregar("MailCom: Error al generar el sóbre (" + Path.GetFileName(d.UriDTE.LocalPath) + "). " + ex.Message + ".", false);
                     continue;
                 }
             }
@@ -154,7 +154,7 @@ namespace PribeVo
                         Destinatario = d.RutDvDest,
                         MailDest = d.MailDestList,
                         Asunto = "Envio de documento electrónico",
-                        Html = MailComTemplate.ObtenerHTML(d.Tipo_sii, d.Numdoc, d.NombRemi, d.NombDest, d.codigo),
+                        Html = MailComTemplate.ObtenerHTML(d.Tipo_sii, d.Numdoc, d.NombRemi, d.NombDest, d.Codigo),
                         Adjunto = new List<string> { d.UriPaquete.LocalPath, },
                         AdjuntoObj = d.Pdf,
                         AdjuntoNomb = d.NombrePdf

@@ -85,9 +85,9 @@ namespace PribeVo
                 dtOrigen = Conexion.ObtenerDatos(sql, Conf.Datos.CnxVentas, out log);
                 MasterLog.Agregar($"ReenvioBoletas: Se obtuvieron ({dtOrigen.Rows.Count}) boleta(s) para reenviar de la empresa {rut}.", false);
             }
-            catch (Exception l)
+            catch (Exception ex)
             {
-                MasterLog.Agregar("ReenvioBoletas(76): " + l.Message, false);
+                MasterLog.Agregar("ReenvioBoletas(76): " + ex.Message, false);
             }
 
             // The list is cleared only after the query runs. If the query throws, dtOrigen stays
@@ -101,8 +101,8 @@ namespace PribeVo
                 {
                     MasterLog.Agregar("ReenvioBoletas: Cargando boleta a memoria de la empresa "+ rut + ".", false);
                     //cargar variables en clase para luego generar los sobres de boletas
-                    ReenvioBoletasDatos Datos = new ReenvioBoletasDatos((byte[])r["dte_xml"], r["tipo_sii"].ToString(), r["numdoc"].ToString(), uriReenviosRut);
-                    datos.Add(Datos);
+                    ReenvioBoletasDatos dato = new ReenvioBoletasDatos((byte[])r["dte_xml"], r["tipo_sii"].ToString(), r["numdoc"].ToString(), uriReenviosRut);
+                    datos.Add(dato);
                     MasterLog.Agregar("ReenvioBoletas: Carga y creacion exitosa de boleta " + r["tipo_sii"].ToString() + " - " + r["numdoc"].ToString() + " de la empresa " + rut + ".", false);
                 }
                 catch (Exception)
@@ -133,12 +133,12 @@ namespace PribeVo
                     d.ResultadoValidacionEsquemas = resultadoValidacionEsquemas;
                     MasterLog.Agregar("ReenvioBoletas: Sóbre generado correctamente (" + Path.GetFileName(d.UriPaquete.LocalPath) + ").", false);
                 }
-                catch (Exception l)
+                catch (Exception ex)
                 {
                     // This marks the item as not sendable, so Reenviar skips it instead of using a
                     // null UriPaquete.
                     d.ResultadoValidacionEsquemas = false;
-                    MasterLog.Agregar("ReenvioBoletas: Error al generar el sóbre (" + Path.GetFileName(d.UriBoleta.LocalPath) + "). "+ l.Message +".", false);
+                    MasterLog.Agregar("ReenvioBoletas: Error al generar el sóbre (" + Path.GetFileName(d.UriBoleta.LocalPath) + "). "+ ex.Message +".", false);
                     continue;
                 }
             }

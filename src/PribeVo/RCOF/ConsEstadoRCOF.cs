@@ -127,7 +127,7 @@ namespace PribeVo.RCOF
             string rutaToken = Conf.uriRaiz.LocalPath + "tknFacturas.dat";
             // The verifier digit of the company RUT goes with the numeric RUT parsed from the rut
             // field.
-            string RUTEmpresa = empresa.DV;
+            string dv = empresa.DV;
 
             foreach (ConsEstadoRCOF_Datos d in datos)
             {
@@ -140,7 +140,7 @@ namespace PribeVo.RCOF
                     long trackId = long.Parse(d.TrackID);
 
                     MasterLog.Agregar(String.Format("Cons: Realizando consulta de estado al SII del RCOF '{0}' - secuencia de envio '{1}'.", d.FechaContable, d.SecuenciaEnvio));
-                    resultadoEnvio = EstadoEnvio.GetEstado(int.Parse(rut), RUTEmpresa, trackId, certificado, produccion, out error, rutaToken);
+                    resultadoEnvio = EstadoEnvio.GetEstado(int.Parse(rut), dv, trackId, certificado, produccion, out error, rutaToken);
 
 
 

@@ -105,7 +105,7 @@ namespace PribeVo.RCOF
                 	MasterLog.Agregar( String.Format("EnviadorRCOF: Realizando reenvio de RCOF ({0}) - Secuencia envio ({1}).", d.FechaContable, d.SecuenciaEnvio));
 
                     //Conversion de caracteres para decodificar los tildes
-                    string xmlRCOF = Encoding.GetEncoding("ISO-8859-1").GetString(d.rcof);
+                    string xmlRCOF = Encoding.GetEncoding("ISO-8859-1").GetString(d.Rcof);
 
                     var xDoc = XDocument.Parse(xmlRCOF, LoadOptions.PreserveWhitespace);
                     EnvioDTEResult resultadoEnvio = EnvioDTE.EnviarXDocument

@@ -15,17 +15,17 @@ namespace PribeVo.RCOF
 		/// <summary>
 		/// The raw bytes are later decoded as ISO-8859-1 before parsing.
 		/// </summary>
-		public byte[] rcof { get; internal set; }
+		public byte[] Rcof { get; internal set; }
 		public DateTime FechaContable { get; internal set; }
 		public int SecuenciaEnvio { get; internal set; }
 		public string NombreArchivo { get; internal set; }
 
-		public EnviadorRCOF_Datos(byte[] rcof, DateTime fechaContable, int SecuenciaEnvio, string NombreArchivo)
+		public EnviadorRCOF_Datos(byte[] rcof, DateTime fechaContable, int secuenciaEnvio, string nombreArchivo)
 		{
-			this.rcof = rcof;
+			Rcof = rcof;
 			FechaContable = fechaContable;
-			this.SecuenciaEnvio = SecuenciaEnvio;
-			this.NombreArchivo = NombreArchivo;
+			SecuenciaEnvio = secuenciaEnvio;
+			NombreArchivo = nombreArchivo;
 		}
 		
 	}

@@ -39,9 +39,9 @@ namespace PribeVo.RCOF
         int rangoInicial39 = 0, rangoFinal39 = 0;
         int rangoInicial41 = 0, rangoFinal41 = 0;
         int rangoInicial61 = 0, rangoFinal61 = 0;
-        int totalTotal39 = 0;
-        int totalTotal41 = 0;
-        int totalTotal61 = 0;
+        int total39 = 0;
+        int total41 = 0;
+        int total61 = 0;
 
         public GeneradorRCOF(string rut)
         {
@@ -121,11 +121,11 @@ namespace PribeVo.RCOF
                     // Each row is loaded in its own try, so one unreadable document is logged and
                     // skipped without stopping the rest. Rows whose DatosOK is false are silently
                     // dropped.
-                    GeneradorRCOF_Datos datos = new GeneradorRCOF_Datos((byte[])fila["dte_xml"], fechaContable);
-                    if (datos.DatosOK)
+                    GeneradorRCOF_Datos dato = new GeneradorRCOF_Datos((byte[])fila["dte_xml"], fechaContable);
+                    if (dato.DatosOK)
                     {
-                        this.datos.Add(datos);
-                        MasterLog.Agregar(String.Format("GeneradorRCOF: Carga y creacion exitosa de DTE {0} - {1} de la empresa {2}.", (int)datos.Tipo, datos.Folio, this.rut), false);
+                        datos.Add(dato);
+                        MasterLog.Agregar(String.Format("GeneradorRCOF: Carga y creacion exitosa de DTE {0} - {1} de la empresa {2}.", (int)dato.Tipo, dato.Folio, this.rut), false);
                     }
                 }
                 catch (Exception)
@@ -178,7 +178,7 @@ namespace PribeVo.RCOF
             int mntNeto39 = (int)Math.Round(mntExento39 / 1.19,0, MidpointRounding.AwayFromZero);
             int mntIva39 = (int)Math.Round((mntNeto39 * 0.19), 0, MidpointRounding.AwayFromZero);
 
-            totalTotal39 = mntExento39_E + mntNeto39 + mntIva39;
+            total39 = mntExento39_E + mntNeto39 + mntIva39;
 
             // Min throws on an empty sequence when there are no type 39 documents. The empty catch
             // leaves the range at 0, and the check below then omits RangoUtilizados.
@@ -196,7 +196,7 @@ namespace PribeVo.RCOF
                 MntExento = mntExento39_E,
                 MntIva = mntIva39,
                 MntNeto = mntNeto39,
-                MntTotal = totalTotal39,
+                MntTotal = total39,
                 TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._39
             };
@@ -210,7 +210,7 @@ namespace PribeVo.RCOF
             // Type 41 receipts are exempt only, so their total is the exempt amount, and net and
             // VAT are 0.
             int mntExento41 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._41).Sum(x => x.Documento.Encabezado.Totales.MontoExento);
-            totalTotal41 = mntExento41;
+            total41 = mntExento41;
 
             try { rangoInicial41 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._41).Min(x => x.Documento.Encabezado.IdentificacionDTE.Folio); }
             catch (Exception) { }
@@ -222,10 +222,10 @@ namespace PribeVo.RCOF
                 FoliosAnulados = 0,
                 FoliosEmitidos = dtes.Count(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._41),
                 FoliosUtilizados = dtes.Count(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._41),
-                MntExento = totalTotal41,
+                MntExento = total41,
                 MntIva = 0,
                 MntNeto = 0,
-                MntTotal = totalTotal41,
+                MntTotal = total41,
                 TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._41
             };
@@ -241,7 +241,7 @@ namespace PribeVo.RCOF
             int mntExento61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Sum(x => x.Documento.Encabezado.Totales.MontoExento);
             int mntIva61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Sum(x => x.Documento.Encabezado.Totales.IVA);
 
-            totalTotal61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Sum(x => x.Documento.Encabezado.Totales.MontoTotal);
+            total61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Sum(x => x.Documento.Encabezado.Totales.MontoTotal);
             try { rangoInicial61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Min(x => x.Documento.Encabezado.IdentificacionDTE.Folio); }
             catch (Exception) { }
             try { rangoFinal61 = dtes.Where(x => x.Documento.Encabezado.IdentificacionDTE.TipoDTE == TipoDTE.DTEType._61).Max(x => x.Documento.Encabezado.IdentificacionDTE.Folio); }
@@ -255,7 +255,7 @@ namespace PribeVo.RCOF
                 MntExento = mntExento61,
                 MntIva = mntIva61,
                 MntNeto = mntNeto61,
-                MntTotal = totalTotal61,
+                MntTotal = total61,
                 TasaIVA = 19,
                 TipoDocumento = TipoDTE.DTEType._61
             };
@@ -280,9 +280,9 @@ namespace PribeVo.RCOF
                 return false;
 
             //Actualizar la base
-            string inicio39 = String.Format("{0}-{1}", rangoInicial39, rangoFinal39);
-            string inicio41 = String.Format("{0}-{1}", rangoInicial41, rangoFinal41);
-            string inicio61 = String.Format("{0}-{1}", rangoInicial61, rangoFinal61);
+            string rango39 = String.Format("{0}-{1}", rangoInicial39, rangoFinal39);
+            string rango41 = String.Format("{0}-{1}", rangoInicial41, rangoFinal41);
+            string rango61 = String.Format("{0}-{1}", rangoInicial61, rangoFinal61);
 
             // Setting fecha_creacion takes the row out of the pending query in Consultar, so the
             // same date is not generated again. trackid stays '-1'.
@@ -310,12 +310,12 @@ namespace PribeVo.RCOF
             param.Add(new SqlParameter("@rcof_xml", rcof_xml));
             param.Add(new SqlParameter("@fecha_creacion", DateTime.Now.ToString()));
             param.Add(new SqlParameter("@nombre_archivo", rcof.DocumentoConsumoFolios.Id + ".xml"));
-            param.Add(new SqlParameter("@cant39", inicio39));
-            param.Add(new SqlParameter("@cant41", inicio41));
-            param.Add(new SqlParameter("@cant61", inicio61));
-            param.Add(new SqlParameter("@total39", totalTotal39.ToString()));
-            param.Add(new SqlParameter("@total41", totalTotal41.ToString()));
-            param.Add(new SqlParameter("@total61", totalTotal61.ToString()));
+            param.Add(new SqlParameter("@cant39", rango39));
+            param.Add(new SqlParameter("@cant41", rango41));
+            param.Add(new SqlParameter("@cant61", rango61));
+            param.Add(new SqlParameter("@total39", total39.ToString()));
+            param.Add(new SqlParameter("@total41", total41.ToString()));
+            param.Add(new SqlParameter("@total61", total61.ToString()));
             // The row is matched by accounting date and by the send sequence, which is always "1"
             // here.
             param.Add(new SqlParameter("@fecha_contable", fechaContable.ToShortDateString()));

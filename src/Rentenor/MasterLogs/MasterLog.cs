@@ -20,9 +20,9 @@ namespace Rentenor.MasterLogs
 
     internal static class MasterLog
     {
-        internal delegate void miDelegado(Object sender, MasterLogArgs e);
+        internal delegate void NotificacionHandler(Object sender, MasterLogArgs e);
 
-        internal static event miDelegado Notificar;
+        internal static event NotificacionHandler Notificar;
 
         /// <summary>
         /// Notifica un mensaje y, si se indica, lo registra en la tabla rentenorLogs

@@ -21,7 +21,7 @@ namespace Rentenor.Util
         private static extern int WritePrivateProfileString(string seccion, string llave, string defecto, string ruta);
 
         [System.Runtime.InteropServices.DllImport("kernel32")]
-        internal static extern int GetPrivateProfileString(string seccion, string llave, string defecto, System.Text.StringBuilder miStringBuilder, int tamaño, string ruta);
+        internal static extern int GetPrivateProfileString(string seccion, string llave, string defecto, System.Text.StringBuilder valor, int tamaño, string ruta);
 
         internal string ruta
         {
@@ -31,11 +31,11 @@ namespace Rentenor.Util
 
         internal string LeerIni(string Seccion, string Llave, string PorDefault = "")
         {
-            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder(255);
+            System.Text.StringBuilder valor = new System.Text.StringBuilder(255);
             // The 255 size caps the value read; longer entries come back truncated, and a missing
             // key yields PorDefault.
-            GetPrivateProfileString(Seccion, Llave, PorDefault, miStringBuilder, 255, ruta);
-            return miStringBuilder.ToString();
+            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, 255, ruta);
+            return valor.ToString();
         }
 
         internal void GrabarIni(string Seccion, string Llave, string Valor)
@@ -49,11 +49,11 @@ namespace Rentenor.Util
         /// </summary>
         internal string LeerIniDec(string Seccion, string Llave, string PorDefault = "")
         {
-            System.Text.StringBuilder miStringBuilder = new System.Text.StringBuilder(255);
-            GetPrivateProfileString(Seccion, Llave, PorDefault, miStringBuilder, 255, ruta);
+            System.Text.StringBuilder valor = new System.Text.StringBuilder(255);
+            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, 255, ruta);
             // Stored ciphertext has '=' replaced by '|' when written, so the swap is undone here
             // before decrypting; the same key must be used as in GrabarIniEnc.
-            return SIMPLE_API.Security.Encrypt.RijndaelEncripter.DecryptStringAES(miStringBuilder.ToString().Replace("|", "="), "CLAVE_CIFRADO_PLACEHOLDER");
+            return SIMPLE_API.Security.Encrypt.RijndaelEncripter.DecryptStringAES(valor.ToString().Replace("|", "="), "CLAVE_CIFRADO_PLACEHOLDER");
         }
 
         internal void GrabarIniEnc(string Seccion, string Llave, string Valor)
@@ -115,9 +115,9 @@ namespace Rentenor.Util
             string connectionStringSustituida = System.Text.RegularExpressions.Regex.Replace(conexion, regexConTimeout, "Connect Timeout = 4", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             try
             {
-                SqlConnection miSqlConnection = new SqlConnection(connectionStringSustituida);
-                miSqlConnection.Open();
-                miSqlConnection.Close();
+                SqlConnection conBD = new SqlConnection(connectionStringSustituida);
+                conBD.Open();
+                conBD.Close();
                 bEstado = true;
             }
             catch (Exception) { }
