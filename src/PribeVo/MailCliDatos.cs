@@ -103,8 +103,8 @@ namespace PribeVo
         private bool Validar()
         {
             bool respuesta = true;                  // variable que se retorna con el resultado
-            // A null or empty address leaves DatosOK false, so Consultar in MailCom marks the row
-            // envio_com = 10 instead of sending.
+            // A null or empty address leaves DatosOK false, so Consultar in MailCli marks the row
+            // envio_cli = 10 instead of sending.
             if (mailDestCont == null) respuesta = false;
             if (mailDestCont == string.Empty) respuesta = false;
             if (!Utiles.ValidarCorreo(mailDestCont)) respuesta = false;

@@ -85,7 +85,7 @@ namespace PribeVo.Ayudantes
                 "UNION " +
 				"SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME like 'xmlVentas_%'";
             string retorno = string.Empty;
-            #region Cargar suscriptore
+            #region Cargar suscriptores
             try
             {
                 DataTable dtResultado = Conexion.ObtenerDatos(consulta, this.cnxContribuyentes, out retorno);

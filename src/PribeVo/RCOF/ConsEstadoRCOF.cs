@@ -35,7 +35,7 @@ namespace PribeVo.RCOF
         public string TrackID { get; internal set; }
     }
 
-    //Consulata el estado de las RCOF
+    //Consulta el estado de las RCOF
     public class ConsEstadoRCOF
     {
 
