@@ -34,7 +34,7 @@ namespace Rentenor.Util
             System.Text.StringBuilder valor = new System.Text.StringBuilder(255);
             // The 255 size caps the value read; longer entries come back truncated, and a missing
             // key yields PorDefault.
-            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, 255, ruta);
+            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, valor.Capacity, ruta);
             return valor.ToString();
         }
 
@@ -50,7 +50,7 @@ namespace Rentenor.Util
         internal string LeerIniDec(string Seccion, string Llave, string PorDefault = "")
         {
             System.Text.StringBuilder valor = new System.Text.StringBuilder(255);
-            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, 255, ruta);
+            GetPrivateProfileString(Seccion, Llave, PorDefault, valor, valor.Capacity, ruta);
             // Stored ciphertext has '=' replaced by '|' when written, so the swap is undone here
             // before decrypting; the same key must be used as in GrabarIniEnc.
             return SIMPLE_API.Security.Encrypt.RijndaelEncripter.DecryptStringAES(valor.ToString().Replace("|", "="), "CLAVE_CIFRADO_PLACEHOLDER");
