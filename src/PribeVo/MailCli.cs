@@ -80,7 +80,7 @@ namespace PribeVo
                     datos.Add(tmpDatos);
                     MasterLog.Agregar("MailCli: Carga y creacion exitosa de DTE " + r["tipo_sii"].ToString() + " - " + r["numdoc"].ToString() + " de la empresa " + rut + ".", false);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     MasterLog.Agregar("MailCli(79): Error al cargar dte " + r["tipo_sii"].ToString() + "-" + r["numdoc"].ToString() + "-" + rut + " en memoria.", false);
                 }

@@ -199,7 +199,7 @@ namespace Rentenor.Util
                 if (!ValidarCorreo(correo)) correo = String.Empty;
 
             }
-            catch (Exception ex) { MasterLog.Agregar("Utiles (193): Error al obtener correo electrónico de contribuyente."); }
+            catch (Exception) { MasterLog.Agregar("Utiles (193): Error al obtener correo electrónico de contribuyente."); }
 
             return correo;
         }
@@ -216,7 +216,7 @@ namespace Rentenor.Util
                 // yields "".
                 correo = respuesta.correos[0];
             }
-            catch (Exception ex) { MasterLog.Agregar("MailSendet(190): Error al obtener el correo contribuyente del rut (" + rut_dv + ")"); }
+            catch (Exception) { MasterLog.Agregar("MailSendet(190): Error al obtener el correo contribuyente del rut (" + rut_dv + ")"); }
 
             return correo;
         }
